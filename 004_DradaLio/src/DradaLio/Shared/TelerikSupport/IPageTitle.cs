@@ -1,0 +1,10 @@
+namespace DradaLio.Shared.TelerikSupport
+{
+    public interface IPageTitle
+    {
+        /// <summary>
+        /// Text shown as the pane's header.
+        /// </summary>
+        string PageTitle { get; }
+    }
+}
