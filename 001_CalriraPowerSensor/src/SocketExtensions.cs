@@ -1,3 +1,4 @@
+using System;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
 
@@ -22,6 +23,14 @@ namespace Calrira.PowerSensor
         /// </summary>
         public static void SetKeepAlive(this Socket socket, uint IdleLimit_ms, uint KeepAliveInterval_ms)
         {
+            if (!OperatingSystem.IsWindows())
+            {
+                // IOControl(KeepAliveValues) is Windows only; the portable options take whole seconds.
+                socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.KeepAlive, true);
+                socket.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.TcpKeepAliveTime, (int)Math.Max(1, IdleLimit_ms / 1000));
+                socket.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.TcpKeepAliveInterval, (int)Math.Max(1, KeepAliveInterval_ms / 1000));
+                return;
+            }
             TcpKeepAlive tcpKeepAlive = new TcpKeepAlive()
             {
                 OnOff = 1,                                      // On
