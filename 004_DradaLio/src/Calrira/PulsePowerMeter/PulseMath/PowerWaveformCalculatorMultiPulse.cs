@@ -5,7 +5,7 @@ using System;
 namespace Calrira.PulsePowerMeter.PulseMath
 {
 	using System.Collections.Generic;
-	using DradaLio.Shared.Devices.PulseSensor;
+	using static DradaLio.Shared.Devices.PulseSensor;
 
 	/// <summary>
 	/// Holds four pulse-state slots plus shared pulse reference, sensitivity and margin settings;

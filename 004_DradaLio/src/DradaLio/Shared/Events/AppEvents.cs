@@ -1,5 +1,5 @@
 using DradaLio.Shared.Devices;
-using DradaLio.Shared.Devices.PulseSensor;
+using static DradaLio.Shared.Devices.PulseSensor;
 using DradaLio.Shared.Interfaces;
 using Prism.Events;
 

@@ -1,5 +1,5 @@
 using DradaLio.Shared.Configuration;
-using DradaLio.Shared.Devices.PulseSensor;
+using static DradaLio.Shared.Devices.PulseSensor;
 using System.ComponentModel;
 
 namespace DradaLio.Shared.Measurement

@@ -12,6 +12,7 @@ using DradaLio.Shared.Events;
 using DradaLio.Shared.Files;
 using DradaLio.Shared.ViewModels;
 using DradaLio.Shared.Services;
+using DradaLio.Shared.Views;
 using System.Windows;
 using System.Windows.Input;
 using Prism.Commands;

@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 using System.Text.Json;
-using DradaLio.Shared.Devices.PulseSensor;
+using static DradaLio.Shared.Devices.PulseSensor;
 using DradaLio.Shared.Files;
 using DradaLio.Shared.ViewModels;
 using Calrira.PowerSensor;
@@ -90,9 +90,9 @@ namespace DradaLio.Shared.Measurement
                 Level = t.Level,
                 LevelAuto = t.LevelAuto,
                 Slope = t.Slope.Substring(0, 3) == "POS"
-                    ? TriggerSlopes.POSITIVE : TriggerSlopes.NEGATIVE,
+                    ? TriggerSlopes.POS : TriggerSlopes.NEG,
                 Source = t.Source.Substring(0, 3) == "INT"
-                    ? TriggerSources.INTERNAL : TriggerSources.EXTERNAL,
+                    ? TriggerSources.INT : TriggerSources.EXT,
             };
             // A short file throws IndexOutOfRangeException here or earlier; the caller catches it
             // and reports failure, but sections read before the failure are already assigned to

@@ -1,5 +1,5 @@
 using System.Text.Json.Serialization;
-using DradaLio.Shared.Devices.PulseSensor;
+using static DradaLio.Shared.Devices.PulseSensor;
 using Telerik.Windows.Data;
 
 namespace DradaLio.Shared.Measurement

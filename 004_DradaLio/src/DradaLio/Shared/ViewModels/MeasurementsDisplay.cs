@@ -6,6 +6,7 @@ namespace DradaLio.Shared.ViewModels
 	using System.ComponentModel.DataAnnotations;
 	using System.Linq;
 	using DradaLio.Shared.Measurement;
+	using DradaLio.Shared.Views;
 
 	/// <summary>
 	/// One readout: a sliding chart window plus statistics. Window*, Mean and StandardDeviation

@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Controls;
 using DradaLio.Shared.Devices;
 using DradaLio.Shared.Measurement;
-using DradaLio.Shared.PowerServices;
 using DradaLio.Shared.ViewModels;
 using Telerik.Charting;
 using Telerik.Windows.Controls;
