@@ -681,7 +681,7 @@ namespace DradaLio.Shared.Devices
         {
             PulseSensorInformation modelInfo = new PulseSensorInformation
             {
-                InstrumentManufacturer = "CONTOSO",
+                InstrumentManufacturer = Services.SensorManager.CalriraName,
                 InstrumentModel = GetSensorInfo(_scpiTransport, "SYST:IDEN:MOD?\n"),
                 InstrumentSerialNumber = GetSensorInfo(_scpiTransport, "SYST:IDEN:SN?\n"),
                 InstrumentFirmwareRevision = GetSensorInfo(_scpiTransport, "SYST:IDEN:FWR?\n"),

@@ -87,7 +87,7 @@ namespace DradaLio.Shared.Measurement
             DisconnectCommand = new DelegateCommand(() => SetDisconnectFromSensor());
             SetCfgFileSaved(true);
             StartStopMeasLabel = "Start Measurement";
-            StartStopBckgnd = "DarkGrey";
+            StartStopBckgnd = "DarkGray";
             CfgFileToolTip = "Sensor Updated";
             CfgFileBgndColor = "White";
             eventAggregator.GetEvent<AppClosingEvent>().Subscribe(() =>
@@ -545,7 +545,7 @@ namespace DradaLio.Shared.Measurement
 
             PulsePowerMeterDeviceConfig.cfgActionType = FileDialogs.measCfgActions.idle;
             StartStopMeasLabel = "Start Measurement";
-            StartStopBckgnd = "DarkGrey";
+            StartStopBckgnd = "DarkGray";
             CfgFileToolTip = "Sensor Updated";
             CfgFileBgndColor = "White";
             ApplicationShellViewModel.SetDeviceInfo(this.DeviceInformation);
@@ -1658,7 +1658,7 @@ namespace DradaLio.Shared.Measurement
         }
         private bool ValidatePowerWaveformConfig(SenseWaveformSweep WaveformParams, ref int numErrors, ref string validationError)
         {
- 
+            int numErrorsBefore = numErrors;
             if (WaveformParams.MaxSamples < 0)
             {
                 numErrors++;
@@ -1672,7 +1672,7 @@ namespace DradaLio.Shared.Measurement
                 validationError = validationError + "The Power Waveform number of samples (" + WaveformParams.MaxSamples.ToString() + ") cannot be greater than the maximum number of samples (" + MaxWaveformSamples.ToString() + " ms). \n";
             }
 
-            return true;
+            return numErrors == numErrorsBefore;
         }
         [Browsable(false)]
         public bool LoggingEnabled

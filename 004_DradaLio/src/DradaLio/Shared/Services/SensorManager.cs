@@ -25,7 +25,7 @@ namespace DradaLio.Shared.Services
     public class SensorManager
     {
         protected const string CalriraVendorId = "1422";
-        protected const string CalriraName = "CALRIRA";
+        internal const string CalriraName = "CALRIRA";
         protected const string UnsupportedModels = "7022|7023";
 
         public static IEventAggregator _eventAggregator;
@@ -375,7 +375,7 @@ namespace DradaLio.Shared.Services
         public static void SetDeviceInfo(DradaLio.Shared.Devices.PulseSensor.PulseSensorInformation sensorInfo, string IPAdress, string Label)
         {
             DeviceInformation DvcInfo = new DeviceInformation();
-            if (DvcInfo != null)
+            if (sensorInfo != null)
             {
                 DvcInfo.InstrumentManufacturer = sensorInfo.InstrumentManufacturer;
                 DvcInfo.InstrumentModel = sensorInfo.InstrumentModel;
