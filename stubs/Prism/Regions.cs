@@ -10,7 +10,10 @@ using System.Collections.ObjectModel;
 using System.Collections.Specialized;
 using System.Linq;
 using System.Windows;
+using System.Windows.Markup;
 using Prism.Ioc;
+
+[assembly: XmlnsDefinition("http://prismlibrary.com/", "Prism.Regions")]
 
 namespace Prism.Regions
 {

@@ -1,6 +1,6 @@
 // Stand-in for Telerik UI for WPF (Telerik.Windows.Controls), not served here: the XAML namespace,
-// RadMenu, ViewModelBase, IActiveAware and ParentOfType. Only the members the program calls,
-// built on plain WPF.
+// RadMenu and RadMenuItem, ViewModelBase, IActiveAware and ParentOfType. Only the members the
+// program calls, built on plain WPF.
 using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
@@ -16,6 +16,10 @@ using System.Windows.Media;
 namespace Telerik.Windows.Controls
 {
     public class RadMenu : Menu
+    {
+    }
+
+    public class RadMenuItem : MenuItem
     {
     }
 

@@ -24,6 +24,9 @@ namespace DradaLio.Shared.Views
 			APP_VERSION = version;
 			APP_NAME = name;
 			APP_COPYRIGHT = copyright;
+
+			// The window's closing goes to the view model, which may cancel it.
+			Closing += (s, e) => (DataContext as ApplicationShellViewModel)?.ClosingCommand.Execute(e);
 		}
     }
 }
