@@ -78,8 +78,7 @@ namespace Telerik.Windows.Controls
 
         static RadDocking()
         {
-            ItemsPanelProperty.OverrideMetadata(typeof(RadDocking),
-                new FrameworkPropertyMetadata(new ItemsPanelTemplate(new FrameworkElementFactory(typeof(UniformGrid)))));
+            ItemsPanelProperty.OverrideMetadata(typeof(RadDocking), new FrameworkPropertyMetadata(SideBySide()));
         }
 
         public RadDocking()
@@ -188,6 +187,16 @@ namespace Telerik.Windows.Controls
             }
         }
 
+        /// <summary>
+        /// A panel that lays the items side by side, each filling its share.
+        /// </summary>
+        internal static ItemsPanelTemplate SideBySide()
+        {
+            var template = new ItemsPanelTemplate(new FrameworkElementFactory(typeof(UniformGrid)));
+            template.Seal();
+            return template;
+        }
+
         internal static IEnumerable<RadPane> PanesOf(IEnumerable splitItems)
         {
             return Descend(splitItems).OfType<RadPaneGroup>().SelectMany(g => g.Items.OfType<RadPane>());
@@ -291,8 +300,7 @@ namespace Telerik.Windows.Controls
     {
         static RadSplitContainer()
         {
-            ItemsPanelProperty.OverrideMetadata(typeof(RadSplitContainer),
-                new FrameworkPropertyMetadata(new ItemsPanelTemplate(new FrameworkElementFactory(typeof(UniformGrid)))));
+            ItemsPanelProperty.OverrideMetadata(typeof(RadSplitContainer), new FrameworkPropertyMetadata(RadDocking.SideBySide()));
         }
 
         public DockState InitialPosition { get; set; }
@@ -347,7 +355,9 @@ namespace Telerik.Windows.Controls
             panel.SetValue(StackPanel.OrientationProperty, Orientation.Horizontal);
             panel.AppendChild(header);
             panel.AppendChild(closeButton);
-            HeaderTemplateProperty.OverrideMetadata(typeof(RadPane), new FrameworkPropertyMetadata(new DataTemplate { VisualTree = panel }));
+            var headerTemplate = new DataTemplate { VisualTree = panel };
+            headerTemplate.Seal();
+            HeaderTemplateProperty.OverrideMetadata(typeof(RadPane), new FrameworkPropertyMetadata(headerTemplate));
         }
 
         public bool CanUserClose
