@@ -1,4 +1,4 @@
-using DradaLio.Shared.Devices.PulseSensor;
+using static DradaLio.Shared.Devices.PulseSensor;
 using DradaLio.Shared.ViewModels;
 
 using System;

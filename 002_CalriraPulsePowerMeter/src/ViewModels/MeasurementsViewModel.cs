@@ -9,7 +9,7 @@ using System.Linq;
 using DradaLio.Shared;
 using DradaLio.Shared.TelerikSupport;
 using DradaLio.Shared.ViewModels;
-using DradaLio.Shared.Devices.PulseSensor;
+using static DradaLio.Shared.Devices.PulseSensor;
 using Oios = System.Collections.ObjectModel.ObservableCollection<Calrira.PulsePowerMeter.ViewModels.MeasurementModel>;
 using DradaLio.Shared.Measurement;
 

@@ -1,15 +1,10 @@
 using Calrira.PowerSensor;
-using Calrira.PulsePowerMeter.ExceptionHandling;
 using Calrira.PulsePowerMeter.Models;
-using DradaLio.Shared.Commands;
-using DradaLio.Shared.Devices.PulseSensor;
-using DradaLio.Shared.EventAggregatorMessages;
+using static DradaLio.Shared.Devices.PulseSensor;
 using DradaLio.Shared.Interfaces;
-using DradaLio.Shared.Logging;
 using DradaLio.Shared.Measurement;
 using DradaLio.Shared.TelerikSupport;
 using DradaLio.Shared.ViewModels;
-using DradaLio.Views.CalZero;
 using Prism.Commands;
 using Prism.Events;
 using Prism.Regions;

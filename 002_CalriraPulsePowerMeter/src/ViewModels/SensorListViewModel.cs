@@ -8,7 +8,7 @@ using DradaLio.Shared.Interfaces;
 using DradaLio.Shared.ViewModels;
 using DradaLio.Shared.TelerikSupport;
 using System.Windows;
-using DradaLio.Shared.Devices.PulseSensor;
+using static DradaLio.Shared.Devices.PulseSensor;
 using DradaLio.Shared.Services;
 using System.Threading;
 using System.Windows.Input;
@@ -296,7 +296,7 @@ namespace Calrira.PulsePowerMeter.ViewModels
             thisSns.MaxFrequency = 0;
             thisSns.ModelId = "";
             thisSns.serialNumber = "";
-            thisSns.status = SensorStatus.NotFound;
+            thisSns.status = SensorStatus.e_snsNotFound;
             thisSns.VendorId = "";
             thisSns.deviceInfo = null;
 
@@ -322,7 +322,7 @@ namespace Calrira.PulsePowerMeter.ViewModels
             thisSns.serialNumber = "";
             NSEditVisibility = "Hidden";
             RaisePropertyChanged("NSEditVisibility");
-            thisSns.status = SensorStatus.NotFound;
+            thisSns.status = SensorStatus.e_snsNotFound;
             thisSns.VendorId = "";
             thisSns.deviceInfo = null;
             // Overwrites the entry at the saved index and clears any details found earlier, so a
@@ -461,7 +461,7 @@ namespace Calrira.PulsePowerMeter.ViewModels
 
 		private void DisplayNetworkSensorInfo(PulseSensorInformation SNInfo, int connStatus)
 		{
-			var stat = SensorStatus.Ready;
+			var stat = SensorStatus.e_snsReady;
 			
 			// A nonzero status means the sensor was not reached. A status of 0 with no information
 			// means it answered but is not ready. Only status 0 with information counts as Ready.
@@ -469,12 +469,12 @@ namespace Calrira.PulsePowerMeter.ViewModels
 			{
 				if (connStatus != 0)
 				{
-					stat = SensorStatus.NotFound;
+					stat = SensorStatus.e_snsNotFound;
 					ConnStatusText = "Network sensor not found";
 				}
 				else
 				{
-					stat = SensorStatus.NotReady;
+					stat = SensorStatus.e_snsNotReady;
 					ConnStatusText = "Network sensor not Ready";
 				}
 				GrpNSConnVisibility = "Visible";
@@ -514,7 +514,7 @@ namespace Calrira.PulsePowerMeter.ViewModels
 			deviceStruct temp;
 			temp.IPAddress = NSIPAddress;
 			temp.Label = NSLabel;
-			if (snsStatus == SensorStatus.Ready)
+			if (snsStatus == SensorStatus.e_snsReady)
 			{
 				temp.MinFrequency = SNInfo.MinFrequency;
 				temp.MaxFrequency = SNInfo.MaxFrequency;
@@ -572,7 +572,7 @@ namespace Calrira.PulsePowerMeter.ViewModels
 				// and is passed on with the selected device.
 				bool trigSupported = NetworkSensorManager.GetTriggeredGatesSupported();
 
-				SaveNetworkSensorInfo(SNInfo, SensorStatus.Ready);
+				SaveNetworkSensorInfo(SNInfo, SensorStatus.e_snsReady);
 				// don't check for success here... only called when success 
 				if (ViewModelNetworkSensorList.Count > 0 && NetworkSensorIndexSaved<ViewModelNetworkSensorList.Count)
 				{
@@ -795,16 +795,16 @@ namespace Calrira.PulsePowerMeter.ViewModels
 					string sStat = "Sensor Not Ready";
 					switch (currentUSBTMCSensorList[i].status)
 					{
-						case SensorStatus.Busy:
+						case SensorStatus.e_snsBusy:
 							sStat = "Sensor Busy";
 							break;
-						case SensorStatus.Ready:
+						case SensorStatus.e_snsReady:
 							sStat = "Sensor Ready";
 							sFreqRange = currentUSBTMCSensorList[i].MinFrequency.ToString() + " / " + currentUSBTMCSensorList[i].MaxFrequency.ToString() + " MHz";
 							break;
-						case SensorStatus.NotReady:
+						case SensorStatus.e_snsNotReady:
 							break;
-						case SensorStatus.NotFound:
+						case SensorStatus.e_snsNotFound:
 							sStat = "Sensor Not Found";
 							break;
 						default:

@@ -1,5 +1,6 @@
 using Calrira.PulsePowerMeter.ViewModels;
 using DradaLio.Shared.ViewModels;
+using DradaLio.Shared.Views;
 using System;
 using System.Linq;
 using System.Windows;
