@@ -420,6 +420,21 @@ namespace DradaLio.Shared.Measurement
                     ReadConfigurationFromSensor();
                     StopMeasurement();
                 }
+                // Queued commands (Clear Average, Configure) run here, on the thread that talks to
+                // the open transport, so they never interleave with a measurement read. A failed
+                // write ends the session through the disconnect path, as other transport errors do.
+                lock (Actions)
+                {
+                    try
+                    {
+                        Actions.ForEach(action => action(new PulseSensor().Transport));
+                    }
+                    catch (Exception)
+                    {
+                        disconnectFromSensor = true;
+                    }
+                    Actions.Clear();
+                }
                 if (StartMeas == true)
                 {
                     // The first pass after a start runs these steps in order: reset the displayed
