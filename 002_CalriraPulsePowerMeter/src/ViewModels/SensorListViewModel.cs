@@ -172,8 +172,8 @@ namespace Calrira.PulsePowerMeter.ViewModels
             {
                 return false;
             }
-            // Only negative indexes and indexes above Count are rejected here.
-            if ((listIndex < 0) || (listIndex > SensorList.Count))
+            // Negative indexes and indexes past the last entry are rejected here.
+            if ((listIndex < 0) || (listIndex >= SensorList.Count))
             {
                 return false;
             }

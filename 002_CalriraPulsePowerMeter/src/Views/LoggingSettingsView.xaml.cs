@@ -35,7 +35,7 @@ namespace Calrira.PulsePowerMeter.Views
                 // Parsed as double and truncated, so a value such as "12.7" would store 12; the
                 // empty case is handled in the else branch.
                 LoggingSettings.logIntervalValue = (int)(double.Parse(logInterval.Text));
-                LoggingSettings.logIntervalUnits = IntervalUnits.SelectedIndex;
+                LoggingSettings.logIntervalUnits = IntervalUnits.SelectedIndex + 1;
                 LoggingSettings.logRateType = SensorDefinedMeasRate;
                 LoggingSettings.logfilePath = logFilePath.Text;
 
@@ -121,7 +121,7 @@ namespace Calrira.PulsePowerMeter.Views
         {
             LoggingSettings.ReadLogConfigFile();
             //get config from config settings
-            IntervalUnits.SelectedIndex = LoggingSettings.logIntervalUnits;
+            IntervalUnits.SelectedIndex = LoggingSettings.logIntervalUnits - 1;
             int interval = LoggingSettings.logIntervalValue;
             SensorDefinedMeasRate = LoggingSettings.logRateType;
             logFilePath.Text = LoggingSettings.logfilePath;
