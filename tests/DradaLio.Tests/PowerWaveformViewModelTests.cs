@@ -1,0 +1,55 @@
+using System.ComponentModel;
+using Calrira.PowerSensor;
+using Calrira.PulsePowerMeter.ViewModels;
+using DradaLio.Shared.Measurement;
+using Prism.Events;
+using Xunit;
+using PulseSensorMeasurements = DradaLio.Shared.Devices.PulseSensor.PulseSensorMeasurements;
+
+namespace DradaLio.Tests
+{
+    public class PowerWaveformViewModelTests
+    {
+        /// <summary>
+        /// The device side as the view model sees it: a reading announced through PropertyChanged.
+        /// (The program's PulsePowerMeterDeviceConfig announces it through the WPF dispatcher.)
+        /// </summary>
+        private class Device : IPulsePowerMeterDeviceConfig
+        {
+            public event PropertyChangedEventHandler PropertyChanged;
+            public PulseSensorMeasurements Measurements { get; set; }
+            public DeviceInformation DeviceInformation { get; } = new DeviceInformation();
+            public PulsePowerMeterMeasConfig Configuration { get; } = new PulsePowerMeterMeasConfig { TriggerParams = new Trigger(), WaveformParams = new SenseWaveformSweep() };
+            public bool GetStartMeas() => true;
+            public bool GetLoggingEnabled() => false;
+            public PulsePowerMeterMeasConfig GetSavedSensorConfiguration() => Configuration;
+            public bool GetTriggeredGateSupported() => true;
+
+            public void Announce(PulseSensorMeasurements measurements)
+            {
+                Measurements = measurements;
+                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Measurements)));
+            }
+        }
+
+        [Fact]
+        public void ReadingIsPlottedInMicrosecondsAndFlagsQuestionablePower()
+        {
+            var device = new Device();
+            var vm = new PowerWaveformViewModel(new EventAggregator(), device);
+
+            device.Announce(new PulseSensorMeasurements
+            {
+                WaveForm = new PowerWaveform { FirstSampleTime = 0, LastSampleTime = 0.0005f, NumberOfSamples = 4, Samples = new float[] { 1, 4, 2, 3 } },
+                questionableReadings = 8,
+            });
+
+            Assert.Equal("Time (us)", vm.XAxisText);
+            Assert.Equal(500, vm.MaxXValue);
+            Assert.Equal(4.4, vm.MaxYValue, 6);
+            Assert.Equal(4, vm.TDSeries.Count);
+            Assert.Equal(4, vm.TDSeries[1].YVal);
+            Assert.Equal("Visible", vm.MeasIconVisible);
+        }
+    }
+}
