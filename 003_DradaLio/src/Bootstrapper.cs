@@ -93,7 +93,10 @@ namespace DradaLio
 
         protected override DependencyObject CreateShell()
         {
-            return new ApplicationShell(getRunningVersion(), getAppName(), getAppCopyright());
+            var shell = new ApplicationShell(getRunningVersion(), getAppName(), getAppCopyright());
+            // Resolved only now: its constructor reads the version the shell's constructor sets.
+            shell.DataContext = Container.Resolve<DradaLio.Shared.ViewModels.ApplicationShellViewModel>();
+            return shell;
         }
 
         protected override void ConfigureDefaultRegionBehaviors(IRegionBehaviorFactory regionBehaviors)
