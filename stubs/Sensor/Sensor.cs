@@ -106,7 +106,7 @@ namespace SensorStandIn
             Add("SENSe:SWEep:TIME", 2e-4, 1e-7, 10);
             Add("SENSe:SWEep:TIME:AUTO", 0, 0, 1, true);
             Add("SENSe:SWEep:TIME:AUTO:PERiods", 4, 1, 100, true);
-            Add("TRACe:TIME:POINts:MAXimum", 1000, 2, 4095, true);
+            Add("TRACe:TIME:POINts:MAXimum", 1000, 2, 4096, true);
             Add("SYSTem:COMMunicate:BRIDge:BYPass", 0, 0, 1, true);
 
             _commands = new List<(string, Func<string>, Action<string>)>
