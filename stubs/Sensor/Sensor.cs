@@ -124,6 +124,8 @@ namespace SensorStandIn
                 ("SENSe:FREQuency:RANGe:UPPer", () => Text(Option("freq-high")), null),
                 ("INITiate", null, argument => Initiate()),
                 ("CALCulate:AVERage:CLEar", null, argument => _acquisitions = 0),
+                // The program's Configure button: the settings apply afresh, so averaging restarts.
+                ("CONFigure", null, argument => _acquisitions = 0),
                 ("STATus:QUEStionable:CONDition", () => Text(Questionable()), null),
                 ("FETCh:FORWard:AVERage", () => Text(Forward()), null),
                 ("FETCh:REFLected:AVERage", () => Text(V("SENS:REFL:ENAB") * Option("reflected") * Forward()), null),

@@ -8,30 +8,32 @@ using PulseSensorMeasurements = DradaLio.Shared.Devices.PulseSensor.PulseSensorM
 
 namespace DradaLio.Tests
 {
-    public class PowerWaveformViewModelTests
+    /// <summary>
+    /// The device side as the view model sees it: a reading announced through PropertyChanged.
+    /// (The program's PulsePowerMeterDeviceConfig announces it through the WPF dispatcher.)
+    /// </summary>
+    internal class Device : IPulsePowerMeterDeviceConfig
     {
-        /// <summary>
-        /// The device side as the view model sees it: a reading announced through PropertyChanged.
-        /// (The program's PulsePowerMeterDeviceConfig announces it through the WPF dispatcher.)
-        /// </summary>
-        private class Device : IPulsePowerMeterDeviceConfig
-        {
-            public event PropertyChangedEventHandler PropertyChanged;
-            public PulseSensorMeasurements Measurements { get; set; }
-            public DeviceInformation DeviceInformation { get; } = new DeviceInformation();
-            public PulsePowerMeterMeasConfig Configuration { get; } = new PulsePowerMeterMeasConfig { TriggerParams = new Trigger(), WaveformParams = new SenseWaveformSweep() };
-            public bool GetStartMeas() => true;
-            public bool GetLoggingEnabled() => false;
-            public PulsePowerMeterMeasConfig GetSavedSensorConfiguration() => Configuration;
-            public bool GetTriggeredGateSupported() => true;
+        public event PropertyChangedEventHandler PropertyChanged;
+        public PulseSensorMeasurements Measurements { get; set; }
+        public DeviceInformation DeviceInformation { get; } = new DeviceInformation();
+        public PulsePowerMeterMeasConfig Configuration { get; set; } = new PulsePowerMeterMeasConfig { TriggerParams = new Trigger(), WaveformParams = new SenseWaveformSweep() };
+        public bool GetStartMeas() => true;
+        public bool GetLoggingEnabled() => false;
+        public PulsePowerMeterMeasConfig GetSavedSensorConfiguration() => Configuration;
+        public bool GetTriggeredGateSupported() => true;
 
-            public void Announce(PulseSensorMeasurements measurements)
-            {
-                Measurements = measurements;
-                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Measurements)));
-            }
+        public void Announce(PulseSensorMeasurements measurements)
+        {
+            Measurements = measurements;
+            Announce(nameof(Measurements));
         }
 
+        public void Announce(string propertyName) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+    }
+
+    public class PowerWaveformViewModelTests
+    {
         [Fact]
         public void ReadingIsPlottedInMicrosecondsAndFlagsQuestionablePower()
         {
