@@ -52,6 +52,10 @@ namespace DradaLio.Tests
             Assert.Equal(4, vm.TDSeries.Count);
             Assert.Equal(4, vm.TDSeries[1].YVal);
             Assert.Equal("Visible", vm.MeasIconVisible);
+
+            // The sensor's largest waveform, 4096 points, is plotted too.
+            device.Announce(new PulseSensorMeasurements { WaveForm = new PowerWaveform { LastSampleTime = 1, NumberOfSamples = 4096, Samples = new float[4096] } });
+            Assert.Equal(4096, vm.TDSeries.Count);
         }
     }
 }

@@ -60,7 +60,7 @@ namespace Calrira.PulsePowerMeter.ViewModels
         /// Upper limit on the waveform sample count. GraphMeasurement ignores any measurement with
         /// more samples than this, or with fewer than two.
         /// </summary>
-        private readonly int maxSampleCount = 4095;
+        private readonly int maxSampleCount = 4096;
         private int sampleCount = 4095;
         #endregion
 
