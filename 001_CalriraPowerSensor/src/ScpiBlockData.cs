@@ -54,7 +54,7 @@ namespace Calrira.PowerSensor
                 if (!int.TryParse(Encoding.ASCII.GetString(byteCountString), out int expectedByteCount))
                 {
                     // An N of 0 gives an empty length string here, which fails to parse.
-                    throw new InvalidFormatException($"Expected payload length but encountered {byteCountString}");
+                    throw new InvalidFormatException($"Expected payload length but encountered {Encoding.ASCII.GetString(byteCountString)}");
                 }
 
                 // Allots payload array based on expected byte count
@@ -140,7 +140,7 @@ namespace Calrira.PowerSensor
 
             // check for error in block data terminator
             // ensures Tail is at least 1 byte long
-            if (Tail == null)
+            if (Tail == null || Tail.Length == 0)
             {
                 errors.Add($"Block data terminator not received.");
                 // Return early so Tail[0] is never read when there is no tail.

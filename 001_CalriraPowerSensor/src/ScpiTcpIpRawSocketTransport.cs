@@ -175,7 +175,6 @@ namespace Calrira.PowerSensor
                 try
                 {
                     byte[] buffer = Read<byte[]>(timeoutSeconds);
-                    _diagnosticsLog.LogRead(buffer);
 
                     if (!oneNewline.SequenceEqual(buffer))
                     {

@@ -292,7 +292,7 @@ namespace Calrira.PowerSensor
                     {
                         throw new DeviceDisconnectException("SystemError on ReadStatusByte", e);
                     }
-                    catch (NativeVisaException e) when (e.ErrorCode == (int)VisaStatusCode.ErrorTimeout)
+                    catch (Exception e) when (e is IOTimeoutException || e is NativeVisaException { ErrorCode: (int)VisaStatusCode.ErrorTimeout })
                     {
                         // Other timeouts fall through and the loop retries at once.
                         if (timeoutStopwatch.Elapsed.TotalSeconds > timeoutSeconds)

@@ -64,6 +64,10 @@ namespace DradaLio.Tests
             var cut = Assert.Throws<ScpiTransport.UnexpectedEndOfDataException>(() => new ScpiTcpIpRawSocketTransport(socket).ReadBlock());
             Assert.Equal("hello", Encoding.ASCII.GetString(cut.BlockData.Payload.Take(5).ToArray()));
             Assert.Equal(5, cut.BlockData.BytesToRead);
+
+            // The whole payload came but its terminator did not: reported, not an index error.
+            Assert.Equal(new[] { "Block data terminator not received." },
+                ScpiBlockData.FromBuffer(Encoding.ASCII.GetBytes("#15hello")).CheckForErrors());
         }
     }
 }

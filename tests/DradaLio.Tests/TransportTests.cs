@@ -3,6 +3,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using Calrira.PowerSensor;
+using Ivi.Visa;
 using SensorStandIn;
 using Xunit;
 
@@ -81,6 +82,35 @@ namespace DradaLio.Tests
                 Assert.Equal(500u, waveform.NumberOfSamples);
                 Assert.Equal(500, waveform.Samples.Length);
             }
+        }
+
+        /// <summary>
+        /// A session whose first status-byte poll times out, as a slow device's does.
+        /// </summary>
+        private class SlowStatusByteSession : IMessageBasedSession
+        {
+            public int Polls;
+            public string ResourceName => "USB0::0x1422::0x7100::1001::INSTR";
+            public int TimeoutMilliseconds { get; set; } = 2000;
+            public IMessageBasedRawIO RawIO => null;
+            public void Dispose() { }
+
+            public StatusByteFlags ReadStatusByte()
+            {
+                if (Polls++ == 0)
+                    throw new IOTimeoutException();
+                return StatusByteFlags.MessageAvailable;
+            }
+        }
+
+        [Fact]
+        public void VisaTransportRetriesTimedOutStatusBytePoll()
+        {
+            var session = new SlowStatusByteSession();
+            var transport = new ScpiVisaUsbtmcTransport(session);
+            Assert.Equal((short)StatusByteFlags.MessageAvailable, transport.ReadStatusByte());
+            Assert.Equal(2, session.Polls);
+            Assert.Equal(2000, session.TimeoutMilliseconds);
         }
     }
 }
