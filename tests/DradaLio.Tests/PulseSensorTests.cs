@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Linq;
 using DradaLio.Shared.Devices;
 using DradaLio.Shared.Services;
@@ -57,6 +58,24 @@ namespace DradaLio.Tests
         }
 
         [Fact]
+        public void ConfigKeepsDecimalPointsUnderACommaCulture()
+        {
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                var config = PulseSensor.ReadConfigFromSensor();
+                config.WaveformParams.SweepTime = 0.5f;
+                Assert.Empty(PulseSensor.WriteConfigToSensor(config).SelectMany(error => error.messages));
+                Assert.Equal(0.5f, PulseSensor.ReadConfigFromSensor().WaveformParams.SweepTime);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+        }
+
+        [Fact]
         public void WriteConfigToSensorReportsOutOfRangeSettingAndWritesTheRest()
         {
             var config = PulseSensor.ReadConfigFromSensor();
@@ -101,6 +120,8 @@ namespace DradaLio.Tests
             Assert.Equal(1000.0, meas.PulseRepetitionFrequency, 3);
             // Reflected 1 % of forward: (1 + 0.1) / (1 - 0.1).
             Assert.Equal(1.2222, meas.Match, 3);
+            // All of it reflected: the worst match.
+            Assert.Equal(100, PulseSensor.calculateMatch(100, 100));
             // Gate 3 spans the end of the pulse (0.1 ms wide) from its top to zero.
             Assert.Equal(0, meas.trgGate3Min);
             Assert.InRange(meas.trgGate3Max, 230, 250);

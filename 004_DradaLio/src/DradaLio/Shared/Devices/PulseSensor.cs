@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.Linq;
 using System.Net.NetworkInformation;
 using System.Threading;
@@ -273,7 +274,7 @@ namespace DradaLio.Shared.Devices
         {
             try
             {
-                Ping pi = new Ping();
+                using Ping pi = new Ping();
                 PingReply pingReply = pi.Send(IPAddress, (int)(timeoutSeconds * 1000));
 
                 if (pingReply != null)
@@ -501,10 +502,14 @@ namespace DradaLio.Shared.Devices
             {
                 var voltageRatio = Math.Sqrt(ReflectedPowerAverage / ForwardPowerAverage);
                 // Ratios within 0.001 of 1 skip the division, so 1 - voltageRatio never reaches
-                // zero here.
+                // zero here; such a total reflection is the worst match.
                 if (voltageRatio > 1.001 || voltageRatio < 0.999)
                 {
                     match = ((1 + voltageRatio) / (1 - voltageRatio));
+                }
+                else
+                {
+                    match = 100;
                 }
                 if (match < 1)
                 {
@@ -551,41 +556,41 @@ namespace DradaLio.Shared.Devices
 
 
             // Read the average power measurement
-            ret.ForwardPowerAverage = float.Parse(_scpiTransport.Query<string>("FETC:FORW:AVER?\n",2));
-            ret.ReflectedPowerAverage = float.Parse(_scpiTransport.Query<string>("FETC:REFL:AVER?\n",2));
+            ret.ForwardPowerAverage = float.Parse(_scpiTransport.Query<string>("FETC:FORW:AVER?\n",2), CultureInfo.InvariantCulture);
+            ret.ReflectedPowerAverage = float.Parse(_scpiTransport.Query<string>("FETC:REFL:AVER?\n",2), CultureInfo.InvariantCulture);
 
-            ret.GateMean = float.Parse(_scpiTransport.Query<string>("FETC:GATE:MEAN?\n",2));
-            ret.GateMin = float.Parse(_scpiTransport.Query<string>("FETC:GATE:MIN?\n",2));
-            ret.GateMax = float.Parse(_scpiTransport.Query<string>("FETC:GATE:MAX?\n",2));
+            ret.GateMean = float.Parse(_scpiTransport.Query<string>("FETC:GATE:MEAN?\n",2), CultureInfo.InvariantCulture);
+            ret.GateMin = float.Parse(_scpiTransport.Query<string>("FETC:GATE:MIN?\n",2), CultureInfo.InvariantCulture);
+            ret.GateMax = float.Parse(_scpiTransport.Query<string>("FETC:GATE:MAX?\n",2), CultureInfo.InvariantCulture);
             ret.GateCount = int.Parse(_scpiTransport.Query<string>("FETC:GATE:COUNT?\n",2));
 
-            ret.Period = (float.Parse(_scpiTransport.Query<string>("FETC:PER?\n",2)) / 1000.00f);
-            ret.PulseWidth = (float.Parse(_scpiTransport.Query<string>("FETC:WIDT?\n",2)) / 1000.00f);
+            ret.Period = (float.Parse(_scpiTransport.Query<string>("FETC:PER?\n",2), CultureInfo.InvariantCulture) / 1000.00f);
+            ret.PulseWidth = (float.Parse(_scpiTransport.Query<string>("FETC:WIDT?\n",2), CultureInfo.InvariantCulture) / 1000.00f);
 
-            ret.DutyCycle = float.Parse(_scpiTransport.Query<string>("FETC:DCYC?\n",2));
-            ret.PulseRepetitionFrequency = float.Parse(_scpiTransport.Query<string>("FETC:PRF?\n",2));
-            ret.Frequency = float.Parse(_scpiTransport.Query<string>("FETC:FREQ?\n",2));
-            ret.Temperature = float.Parse(_scpiTransport.Query<string>("FETC:TEMP?\n",2));
+            ret.DutyCycle = float.Parse(_scpiTransport.Query<string>("FETC:DCYC?\n",2), CultureInfo.InvariantCulture);
+            ret.PulseRepetitionFrequency = float.Parse(_scpiTransport.Query<string>("FETC:PRF?\n",2), CultureInfo.InvariantCulture);
+            ret.Frequency = float.Parse(_scpiTransport.Query<string>("FETC:FREQ?\n",2), CultureInfo.InvariantCulture);
+            ret.Temperature = float.Parse(_scpiTransport.Query<string>("FETC:TEMP?\n",2), CultureInfo.InvariantCulture);
 
 
             // Callers must pass the same flag as for the config reads. When it is false, the
             // trgGate values stay 0.
             if (isTriggeredGateSupported)
             {
-                ret.trgGate1Mean = float.Parse(_scpiTransport.Query<string>("FETC:STAT1?\n", 2));
-                ret.trgGate2Mean = float.Parse(_scpiTransport.Query<string>("FETC:STAT2?\n", 2));
-                ret.trgGate3Mean = float.Parse(_scpiTransport.Query<string>("FETC:STAT3?\n", 2));
-                ret.trgGate4Mean = float.Parse(_scpiTransport.Query<string>("FETC:STAT4?\n", 2));
+                ret.trgGate1Mean = float.Parse(_scpiTransport.Query<string>("FETC:STAT1?\n", 2), CultureInfo.InvariantCulture);
+                ret.trgGate2Mean = float.Parse(_scpiTransport.Query<string>("FETC:STAT2?\n", 2), CultureInfo.InvariantCulture);
+                ret.trgGate3Mean = float.Parse(_scpiTransport.Query<string>("FETC:STAT3?\n", 2), CultureInfo.InvariantCulture);
+                ret.trgGate4Mean = float.Parse(_scpiTransport.Query<string>("FETC:STAT4?\n", 2), CultureInfo.InvariantCulture);
 
-                ret.trgGate1Min = float.Parse(_scpiTransport.Query<string>("FETC:STAT1:MIN?\n", 2));
-                ret.trgGate2Min = float.Parse(_scpiTransport.Query<string>("FETC:STAT2:MIN?\n", 2));
-                ret.trgGate3Min = float.Parse(_scpiTransport.Query<string>("FETC:STAT3:MIN?\n", 2));
-                ret.trgGate4Min = float.Parse(_scpiTransport.Query<string>("FETC:STAT4:MIN?\n", 2));
+                ret.trgGate1Min = float.Parse(_scpiTransport.Query<string>("FETC:STAT1:MIN?\n", 2), CultureInfo.InvariantCulture);
+                ret.trgGate2Min = float.Parse(_scpiTransport.Query<string>("FETC:STAT2:MIN?\n", 2), CultureInfo.InvariantCulture);
+                ret.trgGate3Min = float.Parse(_scpiTransport.Query<string>("FETC:STAT3:MIN?\n", 2), CultureInfo.InvariantCulture);
+                ret.trgGate4Min = float.Parse(_scpiTransport.Query<string>("FETC:STAT4:MIN?\n", 2), CultureInfo.InvariantCulture);
 
-                ret.trgGate1Max = float.Parse(_scpiTransport.Query<string>("FETC:STAT1:MAX?\n", 2));
-                ret.trgGate2Max = float.Parse(_scpiTransport.Query<string>("FETC:STAT2:MAX?\n", 2));
-                ret.trgGate3Max = float.Parse(_scpiTransport.Query<string>("FETC:STAT3:MAX?\n", 2));
-                ret.trgGate4Max = float.Parse(_scpiTransport.Query<string>("FETC:STAT4:MAX?\n", 2));
+                ret.trgGate1Max = float.Parse(_scpiTransport.Query<string>("FETC:STAT1:MAX?\n", 2), CultureInfo.InvariantCulture);
+                ret.trgGate2Max = float.Parse(_scpiTransport.Query<string>("FETC:STAT2:MAX?\n", 2), CultureInfo.InvariantCulture);
+                ret.trgGate3Max = float.Parse(_scpiTransport.Query<string>("FETC:STAT3:MAX?\n", 2), CultureInfo.InvariantCulture);
+                ret.trgGate4Max = float.Parse(_scpiTransport.Query<string>("FETC:STAT4:MAX?\n", 2), CultureInfo.InvariantCulture);
             }
 
 
@@ -688,8 +693,8 @@ namespace DradaLio.Shared.Devices
                 InstrumentHardwareRevision = GetSensorInfo(_scpiTransport, "SYST:IDEN:HWR?\n"),
                 InstrumentCalibrationDate = ReadDateTime(_scpiTransport.Query<string>("SYST:IDEN:CALD?\n",2)),
                 InstrumentManufactureDate = ReadDateTime(_scpiTransport.Query<string>("SYST:IDEN:MFGD?\n",2)),
-                MinFrequency = float.Parse(_scpiTransport.Query<string>("SENS:FREQ:RANG:LOW?\n",2)),
-                MaxFrequency = float.Parse(_scpiTransport.Query<string>("SENS:FREQ:RANG:UPP?\n",2)),
+                MinFrequency = float.Parse(_scpiTransport.Query<string>("SENS:FREQ:RANG:LOW?\n",2), CultureInfo.InvariantCulture),
+                MaxFrequency = float.Parse(_scpiTransport.Query<string>("SENS:FREQ:RANG:UPP?\n",2), CultureInfo.InvariantCulture),
             };
 
             return modelInfo;
@@ -698,13 +703,13 @@ namespace DradaLio.Shared.Devices
         /// <summary>
         /// Reads a time in seconds and returns it in milliseconds, rounded to 3 decimals, so that
         /// later comparisons with IsFloatEqual are not upset by float noise. For example, a reply
-        /// of 0.0012345 s becomes 1.2345 and then 1.235 ms. The rounding goes through ToString and
-        /// float.Parse, which both use the current culture.
+        /// of 0.0012345 s becomes 1.2345 and then 1.235 ms. The reply and the rounding are read with the
+        /// invariant culture, as the device sends decimal points whatever the local culture.
         /// </summary>
         private static float ReadParmsInms(IScpiTransport transport, string timeCmd)
         {
-            float valueinms = 1000 * float.Parse(transport.Query<string>(timeCmd,2));
-            valueinms = float.Parse(valueinms.ToString("0.000"));
+            float valueinms = 1000 * float.Parse(transport.Query<string>(timeCmd,2), CultureInfo.InvariantCulture);
+            valueinms = float.Parse(valueinms.ToString("0.000", CultureInfo.InvariantCulture), CultureInfo.InvariantCulture);
 
             return valueinms;
         }
@@ -725,9 +730,9 @@ namespace DradaLio.Shared.Devices
                 FrequencyParams = new SenseFrequency()
                 {
                     FrequencyAuto = int.Parse(_scpiTransport.Query<string>("SENS:FREQ:AUTO?\n", 2)) > 0,
-                    Frequency = float.Parse(_scpiTransport.Query<string>("SENS:FREQ?\n", 2)),
-                    FrequencyUpper = float.Parse(_scpiTransport.Query<string>("SENS:FREQ:RANG:UPP?\n", 2)),
-                    FrequencyLower = float.Parse(_scpiTransport.Query<string>("SENS:FREQ:RANG:LOW?\n", 2)),
+                    Frequency = float.Parse(_scpiTransport.Query<string>("SENS:FREQ?\n", 2), CultureInfo.InvariantCulture),
+                    FrequencyUpper = float.Parse(_scpiTransport.Query<string>("SENS:FREQ:RANG:UPP?\n", 2), CultureInfo.InvariantCulture),
+                    FrequencyLower = float.Parse(_scpiTransport.Query<string>("SENS:FREQ:RANG:LOW?\n", 2), CultureInfo.InvariantCulture),
                 },
                 ReflPowerParams = new SenseReflected()
                 {
@@ -742,18 +747,18 @@ namespace DradaLio.Shared.Devices
                 {
                     Source = (_scpiTransport.Query<string>("TRIG:SOUR?\n", 2).Replace("\n", "") == "INT") ? TriggerSources.INT : TriggerSources.EXT,
                     Slope = (_scpiTransport.Query<string>("TRIG:SLOP?\n", 2).Replace("\n", "") == "POS") ? TriggerSlopes.POS : TriggerSlopes.NEG,
-                    Level = float.Parse(_scpiTransport.Query<string>("TRIG:LEV?\n", 2)),
+                    Level = float.Parse(_scpiTransport.Query<string>("TRIG:LEV?\n", 2), CultureInfo.InvariantCulture),
                     LevelAuto = (int.Parse(_scpiTransport.Query<string>("TRIG:LEV:AUTO?\n", 2)) > 0),
                     Delay = ReadParmsInms(_scpiTransport, "TRIG:DEL?\n")
                 },
                 PulseGateParams = new CalcPulseGate()
                 {
-                    BeginLevelLow = float.Parse(_scpiTransport.Query<string>("CALC:GATE:BEG:LEV:LOW?\n", 2)),
-                    BeginLevelHigh = float.Parse(_scpiTransport.Query<string>("CALC:GATE:BEG:LEV:HIGH?\n", 2)),
+                    BeginLevelLow = float.Parse(_scpiTransport.Query<string>("CALC:GATE:BEG:LEV:LOW?\n", 2), CultureInfo.InvariantCulture),
+                    BeginLevelHigh = float.Parse(_scpiTransport.Query<string>("CALC:GATE:BEG:LEV:HIGH?\n", 2), CultureInfo.InvariantCulture),
                     BeginDelay = ReadParmsInms(_scpiTransport, "CALC:GATE:BEG:DEL?\n"),
 
-                    EndLevelLow = float.Parse(_scpiTransport.Query<string>("CALC:GATE:END:LEV:LOW?\n", 2)),
-                    EndLevelHigh = float.Parse(_scpiTransport.Query<string>("CALC:GATE:END:LEV:HIGH?\n", 2)),
+                    EndLevelLow = float.Parse(_scpiTransport.Query<string>("CALC:GATE:END:LEV:LOW?\n", 2), CultureInfo.InvariantCulture),
+                    EndLevelHigh = float.Parse(_scpiTransport.Query<string>("CALC:GATE:END:LEV:HIGH?\n", 2), CultureInfo.InvariantCulture),
                     EndDelay = ReadParmsInms(_scpiTransport, "CALC:GATE:END:DEL?\n"),
                 },
 
@@ -918,7 +923,7 @@ namespace DradaLio.Shared.Devices
             // the value, and sending one would be compared against a moving reading.
             if ((IsFloatEqual(config.FrequencyParams.Frequency, lastConfig.FrequencyParams.Frequency) == false) && config.FrequencyParams.FrequencyAuto == false)
             {
-                _scpiTransport.Write($"SENSE:FREQUENCY {config.FrequencyParams.Frequency}\n");
+                _scpiTransport.Write(FormattableString.Invariant($"SENSE:FREQUENCY {config.FrequencyParams.Frequency}\n"));
                 e = checkForErrors(_scpiTransport, "Frequency");
                 if (e.error != transportErrors.e_trErrSucess) return1.Add(e);
             }
@@ -943,7 +948,7 @@ namespace DradaLio.Shared.Devices
             // from milliseconds to seconds.
             if ((IsFloatEqual(config.PeriodParams.Period, lastConfig.PeriodParams.Period) == false) && config.PeriodParams.PeriodAuto == false)
             {
-                _scpiTransport.Write($"SENSE:PERIOD {ConvertParmsToSec(config.PeriodParams.Period)}\n");
+                _scpiTransport.Write(FormattableString.Invariant($"SENSE:PERIOD {ConvertParmsToSec(config.PeriodParams.Period)}\n"));
                 e = checkForErrors(_scpiTransport, "Period");
                 if (e.error != transportErrors.e_trErrSucess) return1.Add(e);
             }
@@ -965,7 +970,7 @@ namespace DradaLio.Shared.Devices
 
             if (IsFloatEqual(config.TriggerParams.Level, lastConfig.TriggerParams.Level) == false)
             {
-                _scpiTransport.Write($"TRIGger:LEVel {config.TriggerParams.Level}\n");
+                _scpiTransport.Write(FormattableString.Invariant($"TRIGger:LEVel {config.TriggerParams.Level}\n"));
                 e = checkForErrors(_scpiTransport, "Trigger Level");
                 if (e.error != transportErrors.e_trErrSucess) return1.Add(e);
             }
@@ -981,14 +986,14 @@ namespace DradaLio.Shared.Devices
 
             if (IsFloatEqual(config.TriggerParams.Delay, lastConfig.TriggerParams.Delay) == false)
             {
-                _scpiTransport.Write($"TRIGger:DELay {ConvertParmsToSec(config.TriggerParams.Delay)}\n");
+                _scpiTransport.Write(FormattableString.Invariant($"TRIGger:DELay {ConvertParmsToSec(config.TriggerParams.Delay)}\n"));
                 e = checkForErrors(_scpiTransport, "Trigger Delay");
                 if (e.error != transportErrors.e_trErrSucess) return1.Add(e);
             }
 
             if (IsFloatEqual(config.PulseGateParams.BeginLevelLow, lastConfig.PulseGateParams.BeginLevelLow) == false)
             {
-                _scpiTransport.Write($"CALCULATE:GATE:BEGIN:LEVEL:LOW {config.PulseGateParams.BeginLevelLow}\n");
+                _scpiTransport.Write(FormattableString.Invariant($"CALCULATE:GATE:BEGIN:LEVEL:LOW {config.PulseGateParams.BeginLevelLow}\n"));
                 e = checkForErrors(_scpiTransport, "Pulse Gate Begin Level Low");
                 if (e.error != transportErrors.e_trErrSucess) return1.Add(e);
             }
@@ -996,7 +1001,7 @@ namespace DradaLio.Shared.Devices
 
             if (IsFloatEqual(config.PulseGateParams.BeginLevelHigh, lastConfig.PulseGateParams.BeginLevelHigh) == false)
             {
-                _scpiTransport.Write($"CALCULATE:GATE:BEGIN:LEVEL:HIGH {config.PulseGateParams.BeginLevelHigh}\n");
+                _scpiTransport.Write(FormattableString.Invariant($"CALCULATE:GATE:BEGIN:LEVEL:HIGH {config.PulseGateParams.BeginLevelHigh}\n"));
                 e = checkForErrors(_scpiTransport, "Pulse Gate Begin Level High");
                 if (e.error != transportErrors.e_trErrSucess) return1.Add(e);
             }
@@ -1004,7 +1009,7 @@ namespace DradaLio.Shared.Devices
 
             if (IsFloatEqual(config.PulseGateParams.BeginDelay, lastConfig.PulseGateParams.BeginDelay) == false)
             {
-                _scpiTransport.Write($"CALCULATE:GATE:BEGIN:DELAY {ConvertParmsToSec(config.PulseGateParams.BeginDelay)}\n");
+                _scpiTransport.Write(FormattableString.Invariant($"CALCULATE:GATE:BEGIN:DELAY {ConvertParmsToSec(config.PulseGateParams.BeginDelay)}\n"));
                 e = checkForErrors(_scpiTransport, "Pulse Gate Begin Delay");
                 if (e.error != transportErrors.e_trErrSucess) return1.Add(e);
             }
@@ -1012,7 +1017,7 @@ namespace DradaLio.Shared.Devices
 
             if (IsFloatEqual(config.PulseGateParams.EndLevelLow, lastConfig.PulseGateParams.EndLevelLow) == false)
             {
-                _scpiTransport.Write($"CALCULATE:GATE:END:LEVEL:LOW {config.PulseGateParams.EndLevelLow}\n");
+                _scpiTransport.Write(FormattableString.Invariant($"CALCULATE:GATE:END:LEVEL:LOW {config.PulseGateParams.EndLevelLow}\n"));
                 e = checkForErrors(_scpiTransport, "Pulse Gate End Level Low");
                 if (e.error != transportErrors.e_trErrSucess) return1.Add(e);
             }
@@ -1020,7 +1025,7 @@ namespace DradaLio.Shared.Devices
 
             if (IsFloatEqual(config.PulseGateParams.EndLevelHigh, lastConfig.PulseGateParams.EndLevelHigh) == false)
             {
-                _scpiTransport.Write($"CALCULATE:GATE:END:LEVEL:HIGH {config.PulseGateParams.EndLevelHigh}\n");
+                _scpiTransport.Write(FormattableString.Invariant($"CALCULATE:GATE:END:LEVEL:HIGH {config.PulseGateParams.EndLevelHigh}\n"));
                 e = checkForErrors(_scpiTransport, "Pulse Gate End Level High");
                 if (e.error != transportErrors.e_trErrSucess) return1.Add(e);
             }
@@ -1028,7 +1033,7 @@ namespace DradaLio.Shared.Devices
 
             if (IsFloatEqual(config.PulseGateParams.EndDelay, lastConfig.PulseGateParams.EndDelay) == false)
             {
-                _scpiTransport.Write($"CALCULATE:GATE:END:DELAY {ConvertParmsToSec(config.PulseGateParams.EndDelay)}\n");
+                _scpiTransport.Write(FormattableString.Invariant($"CALCULATE:GATE:END:DELAY {ConvertParmsToSec(config.PulseGateParams.EndDelay)}\n"));
                 e = checkForErrors(_scpiTransport, "Pulse Gate End Delay");
                 if (e.error != transportErrors.e_trErrSucess) return1.Add(e);
             }
@@ -1051,14 +1056,14 @@ namespace DradaLio.Shared.Devices
                 {
                     if (IsFloatEqual(config.TriggeredGateParams.trgGate1.Begin, lastConfig.TriggeredGateParams.trgGate1.Begin) == false)
                     {
-                        _scpiTransport.Write($"CALCULATE:STATE{1}:BEGIN:DELAY {ConvertParmsToSec(gateInfoCfg.Begin)}\n");
+                        _scpiTransport.Write(FormattableString.Invariant($"CALCULATE:STATE{1}:BEGIN:DELAY {ConvertParmsToSec(gateInfoCfg.Begin)}\n"));
                         e = checkForErrors(_scpiTransport, "Triggered Gate 1 Begin Delay");
                         if (e.error != transportErrors.e_trErrSucess) return1.Add(e);
                     }
 
                     if (IsFloatEqual(config.TriggeredGateParams.trgGate1.End, lastConfig.TriggeredGateParams.trgGate1.End) == false)
                     {
-                        _scpiTransport.Write($"CALCULATE:STATE{1}:END:DELAY {ConvertParmsToSec(gateInfoCfg.End)}\n");
+                        _scpiTransport.Write(FormattableString.Invariant($"CALCULATE:STATE{1}:END:DELAY {ConvertParmsToSec(gateInfoCfg.End)}\n"));
                         e = checkForErrors(_scpiTransport, "Triggered Gate 1 End Delay");
                         if (e.error != transportErrors.e_trErrSucess) return1.Add(e);
                     }
@@ -1077,14 +1082,14 @@ namespace DradaLio.Shared.Devices
                 {
                     if (IsFloatEqual(config.TriggeredGateParams.trgGate2.Begin, lastConfig.TriggeredGateParams.trgGate2.Begin) == false)
                     {
-                        _scpiTransport.Write($"CALCULATE:STATE{2}:BEGIN:DELAY {ConvertParmsToSec(gateInfoCfg.Begin)}\n");
+                        _scpiTransport.Write(FormattableString.Invariant($"CALCULATE:STATE{2}:BEGIN:DELAY {ConvertParmsToSec(gateInfoCfg.Begin)}\n"));
                         e = checkForErrors(_scpiTransport, "Triggered Gate 2 Begin Delay");
                         if (e.error != transportErrors.e_trErrSucess) return1.Add(e);
                     }
 
                     if (IsFloatEqual(config.TriggeredGateParams.trgGate2.End, lastConfig.TriggeredGateParams.trgGate2.End) == false)
                     {
-                        _scpiTransport.Write($"CALCULATE:STATE{2}:END:DELAY {ConvertParmsToSec(gateInfoCfg.End)}\n");
+                        _scpiTransport.Write(FormattableString.Invariant($"CALCULATE:STATE{2}:END:DELAY {ConvertParmsToSec(gateInfoCfg.End)}\n"));
                         e = checkForErrors(_scpiTransport, "Triggered Gate 2 End Delay");
                         if (e.error != transportErrors.e_trErrSucess) return1.Add(e);
                     }
@@ -1103,14 +1108,14 @@ namespace DradaLio.Shared.Devices
                 {
                     if (IsFloatEqual(config.TriggeredGateParams.trgGate3.Begin, lastConfig.TriggeredGateParams.trgGate3.Begin) == false)
                     {
-                        _scpiTransport.Write($"CALCULATE:STATE{3}:BEGIN:DELAY {ConvertParmsToSec(gateInfoCfg.Begin)}\n");
+                        _scpiTransport.Write(FormattableString.Invariant($"CALCULATE:STATE{3}:BEGIN:DELAY {ConvertParmsToSec(gateInfoCfg.Begin)}\n"));
                         e = checkForErrors(_scpiTransport, "Triggered Gate 3 Begin Delay");
                         if (e.error != transportErrors.e_trErrSucess) return1.Add(e);
                     }
 
                     if (IsFloatEqual(config.TriggeredGateParams.trgGate3.End, lastConfig.TriggeredGateParams.trgGate3.End) == false)
                     {
-                        _scpiTransport.Write($"CALCULATE:STATE{3}:END:DELAY {ConvertParmsToSec(gateInfoCfg.End)}\n");
+                        _scpiTransport.Write(FormattableString.Invariant($"CALCULATE:STATE{3}:END:DELAY {ConvertParmsToSec(gateInfoCfg.End)}\n"));
                         e = checkForErrors(_scpiTransport, "Triggered Gate 3 End Delay");
                         if (e.error != transportErrors.e_trErrSucess) return1.Add(e);
                     }
@@ -1129,14 +1134,14 @@ namespace DradaLio.Shared.Devices
                 {
                     if (IsFloatEqual(config.TriggeredGateParams.trgGate4.Begin, lastConfig.TriggeredGateParams.trgGate4.Begin) == false)
                     {
-                        _scpiTransport.Write($"CALCULATE:STATE{4}:BEGIN:DELAY {ConvertParmsToSec(gateInfoCfg.Begin)}\n");
+                        _scpiTransport.Write(FormattableString.Invariant($"CALCULATE:STATE{4}:BEGIN:DELAY {ConvertParmsToSec(gateInfoCfg.Begin)}\n"));
                         e = checkForErrors(_scpiTransport, "Triggered Gate 4 Begin Delay");
                         if (e.error != transportErrors.e_trErrSucess) return1.Add(e);
                     }
 
                     if (IsFloatEqual(config.TriggeredGateParams.trgGate4.End, lastConfig.TriggeredGateParams.trgGate4.End) == false)
                     {
-                        _scpiTransport.Write($"CALCULATE:STATE{4}:END:DELAY {ConvertParmsToSec(gateInfoCfg.End)}\n");
+                        _scpiTransport.Write(FormattableString.Invariant($"CALCULATE:STATE{4}:END:DELAY {ConvertParmsToSec(gateInfoCfg.End)}\n"));
                         e = checkForErrors(_scpiTransport, "Triggered Gate 4 End Delay");
                         if (e.error != transportErrors.e_trErrSucess) return1.Add(e);
                     }
@@ -1146,7 +1151,7 @@ namespace DradaLio.Shared.Devices
 
             if (IsFloatEqual(config.WaveformParams.SweepDelay, lastConfig.WaveformParams.SweepDelay) == false)
             {
-                _scpiTransport.Write($"SENSE:SWEep:DELay {ConvertParmsToSec(config.WaveformParams.SweepDelay)}\n");
+                _scpiTransport.Write(FormattableString.Invariant($"SENSE:SWEep:DELay {ConvertParmsToSec(config.WaveformParams.SweepDelay)}\n"));
                 e = checkForErrors(_scpiTransport, "Sweep Delay");
                 if (e.error != transportErrors.e_trErrSucess) return1.Add(e);
 
@@ -1156,7 +1161,7 @@ namespace DradaLio.Shared.Devices
             // when auto is switched off.
             if (IsFloatEqual(config.WaveformParams.SweepTime, lastConfig.WaveformParams.SweepTime) == false)
             {
-                _scpiTransport.Write($"SENSE:SWEep:TIME {ConvertParmsToSec(config.WaveformParams.SweepTime)}\n");
+                _scpiTransport.Write(FormattableString.Invariant($"SENSE:SWEep:TIME {ConvertParmsToSec(config.WaveformParams.SweepTime)}\n"));
                 e = checkForErrors(_scpiTransport, "Sweep Time");
                 if (e.error != transportErrors.e_trErrSucess) return1.Add(e);
 
