@@ -115,8 +115,10 @@ namespace DradaLio.Shared.Prism
             var scs = base.CreateDialogWindow(name);
 
             // The cache name becomes the dialog's key; it is attached to the window so the close
-            // handler can find it later.
+            // handler can find it later. The context serves this one window only, so a dialog
+            // opened later through the plain base methods gets no stale name.
             var level = _currentContext?.CacheName;
+            _currentContext = null;
             if (!string.IsNullOrEmpty(level))
             {
                 SetDialogName((FrameworkElement)scs, level);

@@ -42,14 +42,16 @@ namespace DradaLio.Shared.TelerikSupport
                 regionTarget.Items.Add(CreatePane(childView, region));
 
             // The parent RadDocking can only be found once the group is in the visual tree, so all
-            // docking wiring waits for Loaded. A group that loads more than once gets these
-            // handlers again each time.
-            regionTarget.Loaded += (t, tt) =>
+            // docking wiring waits for Loaded. It is done on the first load inside a docking only,
+            // so a group that loads again does not get these handlers twice.
+            RoutedEventHandler loaded = null;
+            loaded = (t, tt) =>
             {
                 var d = regionTarget.ParentOfType<RadDocking>();
 
                 if (d != null)
                 {
+                    regionTarget.Loaded -= loaded;
                     regionTarget.GotFocus += (s, e) =>
                     {
                         // The focused view follows the pane that is both selected and focused. If
@@ -72,8 +74,8 @@ namespace DradaLio.Shared.TelerikSupport
                             ((AllActiveRegionFocus)region).FocusedView = null;
                     };
 
-                    // Called on every load of every group. The layout and pane-state handlers are
-                    // added each time, while the once-per-docking handlers are guarded inside.
+                    // Called once for every group. The layout and pane-state handlers are added for
+                    // each group, while the once-per-docking handlers are guarded inside.
                     RegisterDockingControl(region, d, regionTarget);
                     
                     ((AllActiveRegionFocus)region).FocusedViewChanged += (s, e) =>
@@ -91,6 +93,7 @@ namespace DradaLio.Shared.TelerikSupport
                     };
                 }
             };
+            regionTarget.Loaded += loaded;
         }
 
         private void RegisterDockingControl(IRegion region, RadDocking d, RadPaneGroup regionTarget)
@@ -132,7 +135,7 @@ namespace DradaLio.Shared.TelerikSupport
             };
 
             // Each docking control is shared by several regions, so these handlers must not be
-            // stacked. They capture the first region that registered this docking.
+            // stacked.
             if (!_dockingControls.Contains(d))
             {
                 _dockingControls.Add(d);
@@ -169,12 +172,10 @@ namespace DradaLio.Shared.TelerikSupport
                     foreach (RadPane pane in pp.Panes)
                     {
                         // Each pane is removed from the region stored in its Tag by CreatePane.
-                        // The containment check, though, is made against the region captured when
-                        // this docking was registered.
                         var owningRegion = pane.Tag as IRegion;
                         if (owningRegion != null)
                         {
-                            if (region.Views.Contains(pane.Content))
+                            if (owningRegion.Views.Contains(pane.Content))
                                 owningRegion.Remove(pane.Content);
                         }
                     }
@@ -192,9 +193,8 @@ namespace DradaLio.Shared.TelerikSupport
                     {
                         var pane = CreatePane(fw, region);
                         // A pane that may float but cannot dock in the document host never goes
-                        // into this group. It is added as a floating window on the first
-                        // registered docking, so a docking must already be registered when such a
-                        // view is added.
+                        // into this group. It is added as a floating window on this group's
+                        // docking, or on the first registered docking if the group has none.
                         if (pane.CanFloat && !pane.CanDockInDocumentHost)
                         {
                             pane.MakeFloatingOnly();
@@ -203,7 +203,7 @@ namespace DradaLio.Shared.TelerikSupport
                             // not implement IFloatingViewBehavior only skips the saved location
                             // and size.
                             var floatBehavior = (pane.Content as FrameworkElement).DataContext as IFloatingViewBehavior;
-                            AddFloatingPane(_dockingControls.First(), floatBehavior, pane);
+                            AddFloatingPane(regionTarget.ParentOfType<RadDocking>() ?? _dockingControls.First(), floatBehavior, pane);
                         }
                         else
                         {
@@ -371,8 +371,8 @@ namespace DradaLio.Shared.TelerikSupport
 
             if (view != null)
             {
-                // The binding is set first. The direct CanUserClose assignment below replaces it
-                // with a fixed value.
+                // The binding is set first. CanUserClose is then given its first value without
+                // replacing the binding, so later changes of the view model still reach the pane.
                 var binding = new Binding("CanUserClose")
                 {
                     TargetNullValue = true,
@@ -382,7 +382,7 @@ namespace DradaLio.Shared.TelerikSupport
 
                 pane.CanDockInDocumentHost = view.CanDock;
                 pane.CanFloat = view.CanFloat;
-                pane.CanUserClose = view.CanUserClose;
+                pane.SetCurrentValue(RadPane.CanUserCloseProperty, view.CanUserClose);
                 pane.CanUserPin = view.CanUserPin;
 
                 var serializeView = (view as IViewSerializes);

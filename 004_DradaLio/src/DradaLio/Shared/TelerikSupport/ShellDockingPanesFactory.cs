@@ -22,9 +22,8 @@ namespace DradaLio.Shared.TelerikSupport
                 switch (paneModel.Position)
                 {
                     case DockState.DockedLeft:
-                        // DockedLeft panes go to the group named RightDock.
                         var leftPane =
-                            radDocking.SplitItems.FirstOrDefault(i => i.Control.Name.Equals(RegionNames.RightDock)) as
+                            radDocking.SplitItems.FirstOrDefault(i => i.Control.Name.Equals(RegionNames.LeftDock)) as
                                 RadPaneGroup;
                         // If no group with that name exists, the pane is silently not added.
                         if (leftPane != null)
@@ -64,7 +63,11 @@ namespace DradaLio.Shared.TelerikSupport
                         pane.MakeFloatingOnly();
                         break;
                     case DockState.DockedRight:
-                        // DockedRight panes are not added anywhere.
+                        var rightPane =
+                            radDocking.SplitItems.FirstOrDefault(i => i.Control.Name.Equals(RegionNames.RightDock)) as
+                                RadPaneGroup;
+                        if (rightPane != null)
+                            rightPane.Items.Add(pane);
                         break;
                 }
             }

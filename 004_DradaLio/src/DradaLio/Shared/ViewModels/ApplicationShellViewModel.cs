@@ -205,9 +205,12 @@ namespace DradaLio.Shared.ViewModels
 		public static void OnCloseApplication()
 		{
 			// Closing the main window also raises the Closing path, so the closing checks run
-			// again before AppClosedEvent goes out.
-			Application.Current.MainWindow.Close();
-			_eventAggregator.GetEvent<AppClosedEvent>().Publish();
+			// again; AppClosedEvent goes out only if they let the window close, which takes it out
+			// of the application's windows.
+			var mainWindow = Application.Current.MainWindow;
+			mainWindow.Close();
+			if (!Application.Current.Windows.OfType<Window>().Contains(mainWindow))
+				_eventAggregator.GetEvent<AppClosedEvent>().Publish();
 		}
 
 		private void OnDeviceCapture(ICaptureInfo captureInfo)
