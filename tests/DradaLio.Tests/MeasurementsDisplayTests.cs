@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using DradaLio.Shared.Measurement;
 using DradaLio.Shared.ViewModels;
 using Xunit;
@@ -27,6 +28,11 @@ namespace DradaLio.Tests
             Assert.Equal(1.8, display.ScaledMinimum, 9);
             Assert.Equal((0.0, 7.0), (display.WindowStartTime, display.WindowEndTime));
             Assert.Equal("9.0 Watts", display.DisplayValue);
+
+            // Negative readings get their headroom outward too.
+            display = new MeasurementsDisplay { MeasName = "Average Forward Power" };
+            Append(display, -50, -20);
+            Assert.Equal((-18.0, -55.0), (display.ScaledMaximum, display.ScaledMinimum));
         }
 
         /// <summary>
@@ -38,11 +44,16 @@ namespace DradaLio.Tests
         {
             var display = new MeasurementsDisplay { MeasName = "Average Forward Power", WindowSize = 3 };
 
-            Append(display, 10, 1, 5, 6, 7);
+            Append(display, 10, 1, 5);
+            var raised = new List<string>();
+            display.PropertyChanged += (sender, e) => raised.Add(e.PropertyName);
+            Append(display, 6, 7);
 
             Assert.Equal((5, 3), (display.TotalCount, display.WindowCount));
             Assert.Equal((6.0, 7.0, 5.0), (display.Mean, display.WindowMaximum, display.WindowMinimum));
             Assert.Equal((10.0, 1.0), (display.Maximum, display.Minimum));
+            // The 10 and the 1 slid out: the window extremes are announced anew.
+            Assert.Equal(2, raised.FindAll(name => name == nameof(display.WindowMaximum)).Count);
 
             display.ResetMeasurement();
             Assert.Equal((0, 0, 0.0, 0.0), (display.TotalCount, display.WindowCount, display.Mean, display.Maximum));

@@ -88,8 +88,8 @@ namespace DradaLio.Shared.ViewModels
             if (value > _maximum)
             {
                 _maximum = value;
-                // Ten percent beyond the extreme: 50 gives 55, and -50 gives -55.
-                _scaledMaximum = _maximum + (_maximum * 0.10);
+                // Ten percent above the extreme: 50 gives 55, and -50 gives -45.
+                _scaledMaximum = _maximum + Math.Abs(_maximum * 0.10);
                 RaisePropertyChanged(nameof(Maximum));
                 RaisePropertyChanged(nameof(WindowMaximum));
                 RaisePropertyChanged(nameof(ScaledMaximum));
@@ -99,15 +99,17 @@ namespace DradaLio.Shared.ViewModels
             {
                 _minimum = value;
                 // 20 gives 18, and -20 gives -22.
-                _scaledMinimum = _minimum - (_minimum * 0.10);
+                _scaledMinimum = _minimum - Math.Abs(_minimum * 0.10);
                 RaisePropertyChanged(nameof(Minimum));
                 RaisePropertyChanged(nameof(WindowMinimum));
                 RaisePropertyChanged(nameof(ScaledMinimum));
             }
 
-            // Mean and deviation are recomputed from the window on every read, so they are
-            // announced on each append.
+            // Mean, deviation and the window extremes are recomputed from the window on every
+            // read, so they are announced on each append.
             RaisePropertyChanged(nameof(CurrentValue));
+            RaisePropertyChanged(nameof(WindowMaximum));
+            RaisePropertyChanged(nameof(WindowMinimum));
             RaisePropertyChanged(nameof(TotalCount));
             RaisePropertyChanged(nameof(Mean));
             RaisePropertyChanged(nameof(StandardDeviation));
@@ -298,12 +300,11 @@ namespace DradaLio.Shared.ViewModels
 
 				if (true == SetProperty(ref _windowSize, value))
 				{
-					// Counts down so indices stay valid while removing. Points beyond the new size
-					// are cut from the end, which keeps the oldest, and a size of zero empties the
-					// window.
+					// Removes one oldest point for each point beyond the new size, which keeps the
+					// newest, and a size of zero empties the window.
 					for (int i = ChartDataPoints.Count - 1; i >= value; --i)
 					{
-						ChartDataPoints.RemoveAt(i);
+						ChartDataPoints.RemoveAt(0);
 					}
 				}
 			}
