@@ -244,9 +244,9 @@ namespace DradaLio.Shared.Measurement
         /// </summary>
         public bool LoadCfgFromFile()
         {
+            cfgActionType = FileDialogs.measCfgActions.idle;
             if (Configuration != null)
             {
-                cfgActionType = FileDialogs.measCfgActions.idle;
                 if (PulsePowerMeterFileSaveConfig.LoadConfiguration(FullCfgFilename, Configuration, this.DeviceInformation.InstrumentModel))
                 {
                     LastFullCfgFilename = FullCfgFilename;
@@ -363,9 +363,12 @@ namespace DradaLio.Shared.Measurement
 
             return Task.WhenAll(a);
         }
+        private Task logTask;
         private Task StartLoggingAsync()
         {
-            Task a = Task.Run(() => LogData());
+            // A new logging run starts only once the one before has seen logging turned off and
+            // ended, so a quick stop and restart never leaves two runs logging side by side.
+            Task a = logTask = (logTask ?? Task.CompletedTask).ContinueWith(t => LogData(), TaskScheduler.Default);
             return Task.WhenAll(a);
         }
 
@@ -387,7 +390,12 @@ namespace DradaLio.Shared.Measurement
         }
         private void GetMeasurement()
         { 
-            InitializeSensor();
+            // A failed start has already closed the session; the configuration monitor ends too.
+            if (InitializeSensor() == false)
+            {
+                stopCommMonitor = true;
+                return;
+            }
 
             // This is the sensor poll loop. It runs on a worker thread and checks every 1 ms until
             // the application-closing event is set. Every flag it reads (disconnectFromSensor,

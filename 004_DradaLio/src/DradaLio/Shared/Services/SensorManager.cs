@@ -302,9 +302,10 @@ namespace DradaLio.Shared.Services
             {
                 return false;
             }
-            // Drops the previously connected device and raises its disconnected event before the
-            // new one is added.
+            // Drops the previously connected device, raises its disconnected event and frees it in
+            // the shared file before the new one is added.
             OnDeviceConnectionLost();
+            RemoveConnectedSensor();
             OnDeviceListView(false);
 
             if (!Devices.ContainsKey(currentDeviceList[selectedDevice].serialNumber))
