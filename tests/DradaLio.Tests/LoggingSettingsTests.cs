@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using DradaLio.Shared.Files;
 using DradaLio.Shared.Views;
 using Xunit;
 
@@ -51,6 +52,23 @@ namespace DradaLio.Tests
 
             Assert.Equal((clamped, ms), (LoggingSettings.logIntervalValue, LoggingSettings.logIntervalValueMs));
             Assert.Equal(1, LoggingSettings.logRateType);
+            Assert.Equal(Environment.GetFolderPath(Environment.SpecialFolder.Personal), LoggingSettings.logfilePath);
+        }
+
+        /// <summary>
+        /// A save cut short, or a file holding JSON null, leaves the default interval of 10 s.
+        /// </summary>
+        [Theory]
+        [InlineData("{\"revision\": \"1.0.0\", \"LogConfiguration\": { \"logIntervalValue\": 5")]
+        [InlineData("null")]
+        public void ReadLogConfigFileKeepsDefaultsForABadFile(string text)
+        {
+            Save(5, 2, 1, TestSetup.Folder);
+            File.WriteAllText(Path.Combine(FileSave.AppDataBPVDir, "BPVSettings.json"), text);
+
+            LoggingSettings.ReadLogConfigFile();
+
+            Assert.Equal((10, 10000), (LoggingSettings.logIntervalValue, LoggingSettings.logIntervalValueMs));
             Assert.Equal(Environment.GetFolderPath(Environment.SpecialFolder.Personal), LoggingSettings.logfilePath);
         }
     }

@@ -104,10 +104,10 @@ namespace VPM
 
 			// Keep mantissa between 1 and 10 to find bounding magnitude
 			double mantissa = value;
-			// The sign stays in the mantissa. Zero and values from 1 to 10 keep magnitude 0.
+			// The sign stays in the mantissa. Zero and values from 1 up to 10 keep magnitude 0.
 			if (Math.Abs(mantissa) > 1)
 			{
-				while (Math.Abs(mantissa) > 10)
+				while (Math.Abs(mantissa) >= 10)
 				{
 					mantissa /= 10;
 					magnitude++;

@@ -89,7 +89,7 @@ namespace VPM
 			} 
 			else if (double.IsInfinity(Value))
 			{
-				s += "-Infinity";
+				s += (Value > 0) ? "Infinity" : "-Infinity";
 			} 
 			else if (Precision != null)
 			{
@@ -114,7 +114,7 @@ namespace VPM
 
 		public override int GetHashCode()
 		{
-			return base.GetHashCode();
+			return HashCode.Combine(Units, Value);
 		}
 
 		public static bool operator ==(ValueUnitsPair lhs, ValueUnitsPair rhs) 

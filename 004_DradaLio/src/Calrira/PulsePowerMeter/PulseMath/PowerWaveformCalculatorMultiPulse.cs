@@ -129,10 +129,11 @@ namespace Calrira.PulsePowerMeter.PulseMath
 				double refInstanceStart = (startStateLevel <= endStateLevel) ? (ReferenceInstanceLower) : (ReferenceInstanceUpper);
 				double refInstanceEnd = (startStateLevel <= endStateLevel) ? (ReferenceInstanceUpper) : (ReferenceInstanceLower);
 				
-				// With levels 0 and 10, lower 0.1 and upper 0.9, a rising edge gives RiseLevel 1,
-				// FallLevel 1 and midpoint 5.
-				double RiseLevel = startStateLevel + delta * refInstanceStart;
-				double FallLevel = endStateLevel - delta * refInstanceEnd;
+				// The references are fractions of the step above the lower level: with levels 0 and
+				// 10, lower 0.1 and upper 0.9, a rising edge gives RiseLevel 1, FallLevel 9 and
+				// midpoint 5, a falling edge RiseLevel 9 and FallLevel 1.
+				double RiseLevel = Math.Min(startStateLevel, endStateLevel) + Math.Abs(delta) * refInstanceStart;
+				double FallLevel = Math.Min(startStateLevel, endStateLevel) + Math.Abs(delta) * refInstanceEnd;
 				double MidpointLevel = (startStateLevel + endStateLevel) / 2;
 
 				return new PulseEdgeParam<double, NumericalDouble>(0, RiseLevel, FallLevel, MidpointLevel);

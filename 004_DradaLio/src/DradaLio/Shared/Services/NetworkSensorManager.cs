@@ -128,11 +128,10 @@ namespace DradaLio.Shared.Services
             }
             if ((listIndex >= 0) && (listIndex < currentNetworkSensorList_.Count))
             {
-                // An index out of range removes nothing, yet the list is still saved and that
-                // save's result is returned.
                 currentNetworkSensorList_.RemoveAt(listIndex);
+                return SaveNetworkSensors();
             }
-            return SaveNetworkSensors();
+            return false;
         }
 
         private static bool SaveNetworkSensors()

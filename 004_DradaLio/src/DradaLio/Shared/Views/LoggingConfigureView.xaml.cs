@@ -53,8 +53,7 @@ namespace DradaLio.Shared.Views
 			// e.g. "2000-01-02T03_04_05".
 			string newFilename = dateNow.ToString("s").Replace(':', '_');
 
-			// Any failure is swallowed; ExternalLogsFile may still point to a path that was never
-			// created.
+			// A failure throws BPVFileSaveException, as FileSave's log file writes do.
 			try
 			{
 				ExternalLogsFile = Path.Combine(logfilePath, ("Log-") + model + "-" + serialNumber + "-" + newFilename + "." + ext);
@@ -62,9 +61,9 @@ namespace DradaLio.Shared.Views
 				File.WriteAllText(ExternalLogsFile, deviceHeader);
 				File.AppendAllText(ExternalLogsFile, measHeader);
 			}
-			catch
+			catch (Exception e)
 			{
-				return;
+				throw new FileSave.BPVFileSaveException("Failed to open or write file \"" + ExternalLogsFile + ".\"", e);
 			}
 		}
 		public static void AppendMeasLogFile(string measLine)
@@ -78,9 +77,9 @@ namespace DradaLio.Shared.Views
 					File.AppendAllText(ExternalLogsFile, measLine);
 				}
 			}
-			catch
+			catch (Exception e)
 			{
-				return;
+				throw new FileSave.BPVFileSaveException("Unable to append to file \"" + ExternalLogsFile + ".\"", e);
 			}
 		}
 		#endregion
@@ -182,10 +181,18 @@ namespace DradaLio.Shared.Views
 			if (logConfigText != "")
 			{
 				// Fields missing from the JSON deserialize as 0 or null; ValidateLogParams
-				// corrects them afterwards.
-				var bpvSettingsFile = JsonSerializer.Deserialize<BPVSettingsFile>(logConfigText);
+				// corrects them afterwards. Malformed JSON keeps the defaults above.
+				BPVSettingsFile bpvSettingsFile;
+				try
+				{
+					bpvSettingsFile = JsonSerializer.Deserialize<BPVSettingsFile>(logConfigText);
+				}
+				catch (JsonException)
+				{
+					return false;
+				}
 
-				if (bpvSettingsFile.LogConfiguration != null)
+				if (bpvSettingsFile?.LogConfiguration != null)
 				{
 					logIntervalValue = bpvSettingsFile.LogConfiguration.logIntervalValue;
 					logIntervalUnits = bpvSettingsFile.LogConfiguration.logIntervalUnits;
