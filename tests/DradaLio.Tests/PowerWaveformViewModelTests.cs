@@ -57,5 +57,18 @@ namespace DradaLio.Tests
             device.Announce(new PulseSensorMeasurements { WaveForm = new PowerWaveform { LastSampleTime = 1, NumberOfSamples = 4096, Samples = new float[4096] } });
             Assert.Equal(4096, vm.TDSeries.Count);
         }
+
+        [Fact]
+        public void MarkerEnabledAfterPlottingShowsPowerOfItsSample()
+        {
+            var device = new Device();
+            var vm = new PowerWaveformViewModel(new EventAggregator(), device);
+            device.Announce(new PulseSensorMeasurements { WaveForm = new PowerWaveform { LastSampleTime = 0.0005f, NumberOfSamples = 4, Samples = new float[] { 3, 4, 2, 1 } } });
+
+            vm.MarkerEnabled1 = true;
+
+            Assert.Equal(0, vm.Marker1X);
+            Assert.Equal(3, vm.Marker1Y);
+        }
     }
 }

@@ -84,9 +84,9 @@ namespace Calrira.PulsePowerMeter.ViewModels
             Marker1X = 0;
             // The starting X values are staggered, so enabling several markers before the first
             // measurement does not stack them on one point.
-            Marker2X = 0.1;
-            Marker3X = 0.2;
-            Marker4X = 0.3;
+            marker2X = 0.1;
+            marker3X = 0.2;
+            marker4X = 0.3;
 
             TriggerPosition = 0;
             TriggerYValue = 0;
@@ -280,11 +280,13 @@ namespace Calrira.PulsePowerMeter.ViewModels
             {
                 if (markerEnabled1 != value)
                 {
-                    // Enabling a marker restores its last snapped X, and disabling it parks it at
-                    // the sentinel. The X and Y notifications are raised because both getters
-                    // return 0 while the marker is disabled.
+                    // Enabling a marker restores its last X and re-reads its power from
+                    // the current samples, and disabling it parks it at the sentinel. The X and Y
+                    // notifications are raised because both getters return 0 while the marker is
+                    // disabled.
                     markerPosition1 = value ? marker1X : UndefinedMarkerPosition;
                     markerEnabled1 = value;
+                    updateMarkerValues(marker1X, "Marker1X", false);
                     RaisePropertyChanged("MarkerEnabled1");
                     RaisePropertyChanged("Marker1X");
                     RaisePropertyChanged("Marker1Y");
@@ -302,6 +304,7 @@ namespace Calrira.PulsePowerMeter.ViewModels
                 {
                     markerPosition2 = value ? marker2X : UndefinedMarkerPosition;
                     markerEnabled2 = value;
+                    updateMarkerValues(marker2X, "Marker2X", false);
                     RaisePropertyChanged("MarkerEnabled2");
                     RaisePropertyChanged("Marker2X");
                     RaisePropertyChanged("Marker2Y");
@@ -319,6 +322,7 @@ namespace Calrira.PulsePowerMeter.ViewModels
                 {
                     markerPosition3 = value ? marker3X : UndefinedMarkerPosition;
                     markerEnabled3 = value;
+                    updateMarkerValues(marker3X, "Marker3X", false);
                     RaisePropertyChanged("MarkerEnabled3");
                     RaisePropertyChanged("Marker3X");
                     RaisePropertyChanged("Marker3Y");
@@ -336,6 +340,7 @@ namespace Calrira.PulsePowerMeter.ViewModels
                 {
                     markerPosition4 = value ? marker4X : UndefinedMarkerPosition;
                     markerEnabled4 = value;
+                    updateMarkerValues(marker4X, "Marker4X", false);
                     RaisePropertyChanged("MarkerEnabled4");
                     RaisePropertyChanged("Marker4X");
                     RaisePropertyChanged("Marker4Y");
