@@ -604,6 +604,7 @@ namespace Calrira.PulsePowerMeter.ViewModels
 				}
 
 				// try for quick spin up...
+				IsConnecting = true;
 				Task.Run(() => ConnectToNetworkSensor());
 				await Task.Run(() => ConnectionStatus());
 			}
@@ -619,6 +620,7 @@ namespace Calrira.PulsePowerMeter.ViewModels
 			IsCheckConnection = true;
 			// Same pairing as in StartNetworkSensorSessionAsync, but IsCheckConnection is set so
 			// that a successful connection only shows the sensor details and then disconnects.
+			IsConnecting = true;
 			Task.Run(() => ConnectToNetworkSensor());
 			await Task.Run(() => ConnectionStatus());
 		}

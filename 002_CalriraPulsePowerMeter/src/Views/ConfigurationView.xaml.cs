@@ -192,10 +192,14 @@ namespace Calrira.PulsePowerMeter.Views
 
         private double ValidateFrequencyRange(TextBox freqBox)
         {
-            // Range is taken from the minFreq and maxFreq boxes; double.Parse throws if either
-            // holds text that does not parse.
-            double tempMin = double.Parse(minFreq.Text);
-            double tempMax = double.Parse(maxFreq.Text);
+            // Range is taken from the minFreq and maxFreq boxes; a side whose box does not parse,
+            // such as an empty box before the configuration is read, is not clamped.
+            double tempMin;
+            double tempMax;
+            if (!double.TryParse(minFreq.Text, out tempMin))
+                tempMin = double.NegativeInfinity;
+            if (!double.TryParse(maxFreq.Text, out tempMax))
+                tempMax = double.PositiveInfinity;
             double result;
 
             if (!double.TryParse(freqBox.Text, out result))

@@ -99,10 +99,11 @@ namespace Calrira.PulsePowerMeter.Views
             int currentInterval = 1;
             try
             {
-                // Text that cannot be parsed as an int, such as a number too large, leaves the
-                // value at 1, so it is clamped to the minimum of the new unit.
+                // A number too large for an int counts as the largest int, so it is clamped to the
+                // maximum of the new unit; other text that cannot be parsed leaves the value at 1.
                 currentInterval = logInterval.Text == string.Empty ? 1 : int.Parse(logInterval.Text);
             }
+            catch (OverflowException) { currentInterval = int.MaxValue; }
             catch { }
 
             // Switching units re-clamps the current number as is, without converting it, so 120
@@ -170,6 +171,7 @@ namespace Calrira.PulsePowerMeter.Views
             {
                 currentInterval = obj.Text == string.Empty ? 1 : int.Parse(obj.Text);
             }
+            catch (OverflowException) { currentInterval = int.MaxValue; }
             catch { }
 
             // Puts the clamped value back into the box so the shown value matches what Save will
@@ -187,6 +189,7 @@ namespace Calrira.PulsePowerMeter.Views
                 {
                     currentInterval = obj.Text == string.Empty ? 1 : int.Parse(obj.Text);
                 }
+                catch (OverflowException) { currentInterval = int.MaxValue; }
                 catch { }
 
                 obj.Text = ValidateLogIntervalRange(currentInterval).ToString();

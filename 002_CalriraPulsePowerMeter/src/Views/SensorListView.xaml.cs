@@ -116,9 +116,8 @@ namespace Calrira.PulsePowerMeter.Views
         }
         private bool ValidateIPText(TextBox textBox)
         {
-            // Returns true whenever the text is non-blank, so every key release in a non-empty box
-            // reports a change, even if the text matches NSIPAddress.
-            if ((textBox.Text.Trim().Length > 0) || (sensorListVM.NSIPAddress != textBox.Text))
+            // Reports a change only when the text is non-blank and differs from NSIPAddress.
+            if ((textBox.Text.Trim().Length > 0) && (sensorListVM.NSIPAddress != textBox.Text))
             {
                 return true;
             }
