@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Collections.Generic;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -85,7 +86,7 @@ namespace Calrira.PulsePowerMeter.Views
             CheckForBlank(textBox);
             // A box whose name is not in BPV_Parameters is rewritten as 0, so each x:Name wired to
             // these handlers must match a dictionary key.
-            UpdateTextBox(textBox, ValidateRangesByLookup(textBox).ToString());
+            UpdateTextBox(textBox, ValidateRangesByLookup(textBox).ToString(CultureInfo.InvariantCulture));
         }
 
         private double ValidateRangesByLookup(TextBox offsetBox)
@@ -155,9 +156,9 @@ namespace Calrira.PulsePowerMeter.Views
             double result;
             // Anything that fails to parse, such as "1.2.3", falls back to the prior text and then
             // to Initial; the result is always clamped to Min and Max, which may be infinite.
-            if (!double.TryParse(offsetBox.Text, out result))
+            if (!double.TryParse(offsetBox.Text, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out result))
             {
-                if (!double.TryParse(priorText, out result))
+                if (!double.TryParse(priorText, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out result))
                 {
                     result = ranges.Initial;
                 }
@@ -174,7 +175,7 @@ namespace Calrira.PulsePowerMeter.Views
         private void validateFrequency(TextBox textBox)
         {
             CheckForBlank(textBox);
-            UpdateTextBox(textBox, ValidateFrequencyRange(textBox).ToString());
+            UpdateTextBox(textBox, ValidateFrequencyRange(textBox).ToString(CultureInfo.InvariantCulture));
         }
 
         private void frequency_KeyDown(object sender, KeyEventArgs e)
@@ -196,15 +197,15 @@ namespace Calrira.PulsePowerMeter.Views
             // such as an empty box before the configuration is read, is not clamped.
             double tempMin;
             double tempMax;
-            if (!double.TryParse(minFreq.Text, out tempMin))
+            if (!double.TryParse(minFreq.Text, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out tempMin))
                 tempMin = double.NegativeInfinity;
-            if (!double.TryParse(maxFreq.Text, out tempMax))
+            if (!double.TryParse(maxFreq.Text, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out tempMax))
                 tempMax = double.PositiveInfinity;
             double result;
 
-            if (!double.TryParse(freqBox.Text, out result))
+            if (!double.TryParse(freqBox.Text, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out result))
             {
-                if (!double.TryParse(priorText, out result))
+                if (!double.TryParse(priorText, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out result))
                 {
                     // With no usable input the midpoint is used, for example min 10 and max 20
                     // give 15.
@@ -223,7 +224,7 @@ namespace Calrira.PulsePowerMeter.Views
         private void ValidateTrgGate(TextBox textBox)
         {
             CheckForBlank(textBox);
-            UpdateTextBox(textBox, ValidateTrgGateOrder(textBox).ToString());
+            UpdateTextBox(textBox, ValidateTrgGateOrder(textBox).ToString(CultureInfo.InvariantCulture));
         }
 
         private void trgGate_KeyDown(object sender, KeyEventArgs e)
@@ -242,9 +243,9 @@ namespace Calrira.PulsePowerMeter.Views
         private double ValidateTrgGateOrder(TextBox offsetBox)
         {
             double result;
-            if (!double.TryParse(offsetBox.Text, out result))
+            if (!double.TryParse(offsetBox.Text, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out result))
             {
-                if (!double.TryParse(priorText, out result))
+                if (!double.TryParse(priorText, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out result))
                 {
                     // Last fallback when neither the new text nor the text from focus time parses.
                     result = 50;
@@ -277,13 +278,13 @@ namespace Calrira.PulsePowerMeter.Views
                 double value;
                 // changeBox is found only by the trgGate1-4 name prefix, so any other name wired
                 // to these handlers leaves it null and this line throws.
-                if (!double.TryParse(changeBox.Text, out value))
+                if (!double.TryParse(changeBox.Text, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value))
                 {
                     value = 0;
                 }
                 if (result <= value)
                 {
-                    UpdateTextBox(changeBox, (result - 1).ToString());
+                    UpdateTextBox(changeBox, (result - 1).ToString(CultureInfo.InvariantCulture));
                 }
             }
             else
@@ -307,13 +308,13 @@ namespace Calrira.PulsePowerMeter.Views
                 }
 
                 double value;
-                if (!double.TryParse(changeBox.Text, out value))
+                if (!double.TryParse(changeBox.Text, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value))
                 {
                     value = 0;
                 }
                 if (value <= result)
                 {
-                    UpdateTextBox(changeBox, (result + 1).ToString());
+                    UpdateTextBox(changeBox, (result + 1).ToString(CultureInfo.InvariantCulture));
                 }
             }
 
