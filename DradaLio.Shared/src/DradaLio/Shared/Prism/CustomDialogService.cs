@@ -112,18 +112,18 @@ namespace DradaLio.Shared.Prism
 
         protected override IDialogWindow CreateDialogWindow(string name)
         {
-            var scs = base.CreateDialogWindow(name);
+            var dialogWindow = base.CreateDialogWindow(name);
 
             // The cache name becomes the dialog's key; it is attached to the window so the close
             // handler can find it later. The context serves this one window only, so a dialog
             // opened later through the plain base methods gets no stale name.
-            var level = _currentContext?.CacheName;
+            var cacheName = _currentContext?.CacheName;
             _currentContext = null;
-            if (!string.IsNullOrEmpty(level))
+            if (!string.IsNullOrEmpty(cacheName))
             {
-                SetDialogName((FrameworkElement)scs, level);
+                SetDialogName((FrameworkElement)dialogWindow, cacheName);
 
-                if (scs is Window c && _dialogLocations.TryGetValue(level, out var state))
+                if (dialogWindow is Window c && _dialogLocations.TryGetValue(cacheName, out var state))
                 {
                     // Both must be Manual, or WPF would recenter the window or resize it to fit
                     // its content and override the stored bounds.
@@ -137,7 +137,7 @@ namespace DradaLio.Shared.Prism
                 }
             }
 
-            return scs;
+            return dialogWindow;
         }
     }
 
