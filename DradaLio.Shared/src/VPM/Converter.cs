@@ -134,7 +134,7 @@ namespace VPM
 				}
 			}
 
-			int ind = unitMagnitudes[index];
+			int unitMagnitude = unitMagnitudes[index];
 
 
 			p.Units = units[index];
@@ -142,7 +142,7 @@ namespace VPM
 			// rounding from rebuilding it out of mantissa and power.
 			if (units[index] != sourceUnits)
 			{
-				p.Value = mantissa * Math.Pow(10, magnitude - ind);
+				p.Value = mantissa * Math.Pow(10, magnitude - unitMagnitude);
 			}
 			else
 			{
