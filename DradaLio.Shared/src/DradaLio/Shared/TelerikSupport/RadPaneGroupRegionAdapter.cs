@@ -57,7 +57,7 @@ namespace DradaLio.Shared.TelerikSupport
                         // The focused view follows the pane that is both selected and focused. If
                         // no pane is both, FocusedView is set to null, which the setter ignores,
                         // so the previous view keeps focus.
-                        var rpv = (RadPane)d.Panes.Where(x => x.IsSelected && x.IsFocused).ToList().FirstOrDefault();
+                        var rpv = d.Panes.Where(x => x.IsSelected && x.IsFocused).ToList().FirstOrDefault();
                         if (rpv != null)
                             ((AllActiveRegionFocus)region).FocusedView = rpv.Content as FrameworkElement;
                         else
@@ -67,7 +67,7 @@ namespace DradaLio.Shared.TelerikSupport
                     regionTarget.SelectionChanged += (s, e) =>
                     {
 
-                        var rpv = (RadPane)d.Panes.Where(x => x.IsSelected && x.IsFocused).ToList().FirstOrDefault();
+                        var rpv = d.Panes.Where(x => x.IsSelected && x.IsFocused).ToList().FirstOrDefault();
                         if (rpv != null)
                             ((AllActiveRegionFocus)region).FocusedView = rpv.Content as FrameworkElement;
                         else
@@ -102,7 +102,7 @@ namespace DradaLio.Shared.TelerikSupport
             // was focused may now sit in another group.
             d.LayoutChangeEnded += (p, pp) =>
             {
-                var rpv = (RadPane)d.Panes.Where(x => x.IsSelected && x.IsFocused).ToList().FirstOrDefault();
+                var rpv = d.Panes.Where(x => x.IsSelected && x.IsFocused).ToList().FirstOrDefault();
                 if (rpv != null)
                     ((AllActiveRegionFocus)region).FocusedView = rpv.Content as FrameworkElement;
                 else
@@ -122,7 +122,7 @@ namespace DradaLio.Shared.TelerikSupport
                     }
                 }
 
-                var rpv = (RadPane)d.Panes.Where(x => x.IsSelected && x.IsFocused).ToList().FirstOrDefault();
+                var rpv = d.Panes.Where(x => x.IsSelected && x.IsFocused).ToList().FirstOrDefault();
 
                 if (rpv != null)
                     ((AllActiveRegionFocus)region).FocusedView = rpv.Content as FrameworkElement;
