@@ -42,9 +42,9 @@ namespace DradaLio.Shared.Services
             return Task.CompletedTask;
         }
 
-        public static void SetSelectedDevice(int selectedDeviceIndex, bool isTriggredGateSupported)
+        public static void SetSelectedDevice(int selectedDeviceIndex, bool isTriggeredGateSupported)
         {
-            if (OnConnectToDevice(currentNetworkSensorList_, selectedDeviceIndex, true, isTriggredGateSupported))
+            if (OnConnectToDevice(currentNetworkSensorList_, selectedDeviceIndex, true, isTriggeredGateSupported))
             {
                 IsDeviceConnected = true;
             }

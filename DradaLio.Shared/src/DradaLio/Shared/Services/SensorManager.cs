@@ -373,7 +373,7 @@ namespace DradaLio.Shared.Services
                 ApplicationShellViewModel.BPVMessageBox("OnDeviceConnectionLost: lost connection to the sensor.", "DradaLio");
             }
         }
-        public static void SetDeviceInfo(DradaLio.Shared.Devices.PulseSensor.PulseSensorInformation sensorInfo, string IPAdress, string Label)
+        public static void SetDeviceInfo(DradaLio.Shared.Devices.PulseSensor.PulseSensorInformation sensorInfo, string IPAddress, string Label)
         {
             DeviceInformation DvcInfo = new DeviceInformation();
             if (sensorInfo != null)
@@ -387,7 +387,7 @@ namespace DradaLio.Shared.Services
                 DvcInfo.InstrumentHardwareRevision = sensorInfo.InstrumentHardwareRevision;
                 // For example, 100 and 1000 give "100 / 1000 MHz".
                 DvcInfo.FrequencyRange = sensorInfo.MinFrequency.ToString() + " / " + sensorInfo.MaxFrequency.ToString() + " MHz";
-                DvcInfo.IPAddress = IPAdress;
+                DvcInfo.IPAddress = IPAddress;
                 DvcInfo.Label = Label;
 
                 ApplicationShellViewModel.SetDeviceInfo(DvcInfo);

@@ -159,8 +159,8 @@ namespace DradaLio.Shared.Services
                                 "::0x(?<Model>\\d+)" +
                                 "::(?<SerialNumber>\\d+)" +
                                 "::(?<ResourceClass>\\w+)$";
-                            OnDicoverDevice(USBTMC_DEVICE_EXPR, ref currentUSBTMCSensorList_);
-                            // Cleared after OnDicoverDevice has published any change from this
+                            OnDiscoverDevice(USBTMC_DEVICE_EXPR, ref currentUSBTMCSensorList_);
+                            // Cleared after OnDiscoverDevice has published any change from this
                             // pass.
                             bUpdateList_ = false;
                         } catch (NativeVisaException)
@@ -184,7 +184,7 @@ namespace DradaLio.Shared.Services
             return currentUSBTMCSensorList_;
         }
 
-        private void DicoverDevice(string ResourceExpr, ref List<DradaLio.Shared.Interfaces.deviceStruct> discoveredDeviceList)
+        private void DiscoverDevice(string ResourceExpr, ref List<DradaLio.Shared.Interfaces.deviceStruct> discoveredDeviceList)
         {
             DradaLio.Shared.Interfaces.deviceStruct info;
 
@@ -391,12 +391,12 @@ namespace DradaLio.Shared.Services
         /// Order matters. New sensors are added and gone ones removed first. Busy marking runs
         /// before probing, so sensors in use elsewhere are not probed. Publishing comes last.
         /// </summary>
-        private void OnDicoverDevice(string ResourceExpr, ref List<DradaLio.Shared.Interfaces.deviceStruct> currentDeviceList)
+        private void OnDiscoverDevice(string ResourceExpr, ref List<DradaLio.Shared.Interfaces.deviceStruct> currentDeviceList)
         {
             ValidateDeviceReady(currentDeviceList);
             List<DradaLio.Shared.Interfaces.deviceStruct> discoveredDeviceList = new List<DradaLio.Shared.Interfaces.deviceStruct>();
 
-            DicoverDevice(ResourceExpr, ref discoveredDeviceList);
+            DiscoverDevice(ResourceExpr, ref discoveredDeviceList);
 
             AddDeviceToList(discoveredDeviceList, ref currentDeviceList);
             RemoveDeviceFromList(discoveredDeviceList, ref currentDeviceList);
