@@ -28,7 +28,7 @@ namespace DradaLio.Shared.Files
         public static string DocsBPVDir { get; } = Path.Combine(DocsVelnoRiaDir, "DradaLio");
         public static string MeasConfigsDir { get; } = Path.Combine(DocsBPVDir, "MeasurementConfigurations");
 
-        public static string AppDataVelnoRiaDir { get { string s = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData); return Path.Combine(s, "VelnoRia"); } }
+        public static string AppDataVelnoRiaDir { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "VelnoRia"); } }
         public static string AppDataBPVDir { get { return Path.Combine(AppDataVelnoRiaDir, "DradaLio"); } }
         /// <summary>
         /// Fixed at type initialization from AppDataBPVDir, unlike its parent properties.

@@ -147,8 +147,6 @@ namespace DradaLio.Shared.Services
                 };
                 sensors.Add(info);
             }
-            string jsonString = JsonSerializer.Serialize(sensors);
-
             JsonSerializerOptions options = new JsonSerializerOptions {
                 WriteIndented = true
             };
@@ -163,8 +161,7 @@ namespace DradaLio.Shared.Services
             if (FileSave.LoadNetworkSensorsFile(ref networkSensorsRetrieved) == true)
             {
                 // Parse errors are not caught here. The callers catch them and return false.
-                List<NetworkSensorInfo> loadValues = JsonSerializer.Deserialize<List<NetworkSensorInfo>>(networkSensorsRetrieved);
-                return loadValues;
+                return JsonSerializer.Deserialize<List<NetworkSensorInfo>>(networkSensorsRetrieved);
             }
             else
             {
