@@ -48,13 +48,13 @@ namespace DradaLio.Shared.ViewModels
 
             // Clamps to ±7.92E28 before anything is stored. Infinities are clamped too, but NaN
             // fails both tests and passes through unchanged.
-            if (value > 7.922816251426433759354395033E28)
+            if (value > (double)decimal.MaxValue)
             {
-                value = 7.922816251426433759354395033E28;
+                value = (double)decimal.MaxValue;
             }
-            if (value < -7.922816251426433759354395033E28)
+            if (value < (double)decimal.MinValue)
             {
-                value = -7.922816251426433759354395033E28;
+                value = (double)decimal.MinValue;
             }
 
             // The chart plots the value rounded to two places. All statistics read RawValue, so
