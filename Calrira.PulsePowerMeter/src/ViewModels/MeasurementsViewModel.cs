@@ -10,7 +10,7 @@ using DradaLio.Shared;
 using DradaLio.Shared.TelerikSupport;
 using DradaLio.Shared.ViewModels;
 using static DradaLio.Shared.Devices.PulseSensor;
-using Oios = System.Collections.ObjectModel.ObservableCollection<Calrira.PulsePowerMeter.ViewModels.MeasurementModel>;
+using MeasurementModelCollection = System.Collections.ObjectModel.ObservableCollection<Calrira.PulsePowerMeter.ViewModels.MeasurementModel>;
 using DradaLio.Shared.Measurement;
 
 namespace Calrira.PulsePowerMeter.ViewModels {

@@ -6,7 +6,7 @@ using System;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Windows;
-using Oize = System.Collections.ObjectModel.ObservableCollection<Calrira.PulsePowerMeter.ViewModels.MeasurementModel>;
+using MeasurementModelCollection = System.Collections.ObjectModel.ObservableCollection<Calrira.PulsePowerMeter.ViewModels.MeasurementModel>;
 using DradaLio.Shared.Measurement;
 
 namespace Calrira.PulsePowerMeter.ViewModels {
