@@ -86,8 +86,8 @@ namespace Calrira.PulsePowerMeter.ViewModels {
             if (measurement.IsActive) {
                 // Displays are matched to rows by name, so display names must stay unique or
                 // SingleOrDefault throws.
-                var measurementModel = MeasurementsDisplay.SingleOrDefault(a => a.MeasName == measurement.DisplayName);
-                MeasurementsDisplay.Remove(measurementModel);
+                var measurementDisplay = MeasurementsDisplay.SingleOrDefault(a => a.MeasName == measurement.DisplayName);
+                MeasurementsDisplay.Remove(measurementDisplay);
             } else {
                 MeasurementsDisplay.Add(
                     new DradaLio.Shared.ViewModels.MeasurementsDisplay {
