@@ -20,7 +20,7 @@ namespace Calrira.PulsePowerMeter
     {
         IRegionManager _regionManager;
         IEventAggregator _eventAggregator;
-        ViewModels.SensorListViewModel _SensorListView = null;
+        ViewModels.SensorListViewModel _sensorListViewModel = null;
 
         public void OnInitialized(IContainerProvider containerProvider)
         {
@@ -52,7 +52,7 @@ namespace Calrira.PulsePowerMeter
         {
             // Dropping the view model makes the next DeviceList event rebuild the list view after
             // the region is cleared.
-            _SensorListView = null;
+            _sensorListViewModel = null;
             RemoveAllRegionViews();
         }
 
@@ -60,20 +60,20 @@ namespace Calrira.PulsePowerMeter
         {
             // The list view model is created once and reused on later DeviceList events, so each
             // event only refreshes the USB and network lists.
-            if (_SensorListView == null)
+            if (_sensorListViewModel == null)
             {
                 // Clears the region before the first list view is added, so the list does not sit
                 // beside the panels of a previously connected sensor.
                 RemoveAllRegionViews();
 
-                _SensorListView = new ViewModels.SensorListViewModel(_eventAggregator);
-                _regionManager.AddToRegion(RegionNames.Document, new Views.SensorListView(_SensorListView)
+                _sensorListViewModel = new ViewModels.SensorListViewModel(_eventAggregator);
+                _regionManager.AddToRegion(RegionNames.Document, new Views.SensorListView(_sensorListViewModel)
                 {
-                    DataContext = _SensorListView
+                    DataContext = _sensorListViewModel
                 });
             }
-            _SensorListView.SetUSBTMCSensorsList(USBTMCSensorManager.GetUSBTMCSensorsList());
-            _SensorListView.SetNetworkSensorList(NetworkSensorManager.GetNetworkSensorsList());
+            _sensorListViewModel.SetUSBTMCSensorsList(USBTMCSensorManager.GetUSBTMCSensorsList());
+            _sensorListViewModel.SetNetworkSensorList(NetworkSensorManager.GetNetworkSensorsList());
         }
 
         private void OnDeviceConnected(SensorParametersInfo deviceInfo)
