@@ -64,7 +64,7 @@ namespace Calrira.PulsePowerMeter.ViewModels {
 
             MeasurementsDisplay = new ObservableCollection<DradaLio.Shared.ViewModels.MeasurementsDisplay>();
 
-            ((INotifyPropertyChanged)this.Device).PropertyChanged += OnDevicePropertyChanged;
+            this.Device.PropertyChanged += OnDevicePropertyChanged;
 
             // The first two rows, average forward and reflected power, start charted so the page
             // is never empty on open.

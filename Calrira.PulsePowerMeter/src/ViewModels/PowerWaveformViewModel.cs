@@ -71,7 +71,7 @@ namespace Calrira.PulsePowerMeter.ViewModels
             initGraph(sampleCount);
 
             Device = pulsePowerMeterDeviceConfig;
-            ((INotifyPropertyChanged)pulsePowerMeterDeviceConfig).PropertyChanged += OnDevicePropertyChanged;
+            pulsePowerMeterDeviceConfig.PropertyChanged += OnDevicePropertyChanged;
 
             MarkerEnabled1 = false;
             MarkerEnabled2 = false;

@@ -44,7 +44,7 @@ namespace Calrira.PulsePowerMeter.ViewModels {
             }
             RaisePropertyChanged("GrpNSVisibility");
 
-            ((INotifyPropertyChanged)this.Device).PropertyChanged += OnDevicePropertyChanged;
+            this.Device.PropertyChanged += OnDevicePropertyChanged;
         }
 
         private void RaisePropertyChangedOnMainThread(string propertyName, Action<SensorInfoViewModel>? update = null) {
