@@ -634,7 +634,7 @@ namespace Calrira.PulsePowerMeter.ViewModels
             string firstSampleStr = "";
             string lastSampleStr = "";
             string unitStr = "secs";
-            int xValuesToMilliseconds = 1;
+            int secondsToDisplayUnits = 1;
             int i;
             double normalizedSweepDelay = 0;
             double normalizedTriggerDelay = 0;
@@ -657,34 +657,34 @@ namespace Calrira.PulsePowerMeter.ViewModels
                 //Determine units to display on graph
                 if (timeRange < 0.001)
                 {
-                    xValuesToMilliseconds = 1000000; //micro seconds
+                    secondsToDisplayUnits = 1000000; //micro seconds
                     unitStr = "us";
                 }
                 else if (timeRange < 1.0)
                 {
-                    xValuesToMilliseconds = 1000; //milli seconds
+                    secondsToDisplayUnits = 1000; //milli seconds
                     unitStr = "ms";
                 }
                 else
                 {
-                    xValuesToMilliseconds = 1; //secs
+                    secondsToDisplayUnits = 1; //secs
                     unitStr = "s";
                 }
 
-                timeRange = timeRange * xValuesToMilliseconds;
-                firstSampleStr = (xValuesToMilliseconds * firstSampleTime).ToString("0.000");
-                lastSampleStr = (xValuesToMilliseconds * lastSampleTime).ToString("0.000");
+                timeRange = timeRange * secondsToDisplayUnits;
+                firstSampleStr = (secondsToDisplayUnits * firstSampleTime).ToString("0.000");
+                lastSampleStr = (secondsToDisplayUnits * lastSampleTime).ToString("0.000");
 
-                normalizedSweepDelay = xValuesToMilliseconds * sweepDelay;
-                normalizedTriggerDelay = xValuesToMilliseconds * triggerDelay;
+                normalizedSweepDelay = secondsToDisplayUnits * sweepDelay;
+                normalizedTriggerDelay = secondsToDisplayUnits * triggerDelay;
 
                 //Plot the points. Time must include both the plot points and the trigger or marker position delta from the trigger.
-                double deltaTime = (double)Measurement.WaveForm.NumberOfSamples;
+                double numberOfSamples = Measurement.WaveForm.NumberOfSamples;
                 ClearPlotData((int)Measurement.WaveForm.NumberOfSamples);
 
                 for (i = 0; i < Measurement.WaveForm.NumberOfSamples; i++)
                 {
-                    time = ((double)i * ((double)timeRange / deltaTime)) + normalizedSweepDelay;
+                    time = ((double)i * (timeRange / numberOfSamples)) + normalizedSweepDelay;
                     power = Measurement.WaveForm.Samples[i];
                     if (power > peakSample)
                     {
