@@ -34,10 +34,8 @@ namespace Calrira.PulsePowerMeter
             _eventAggregator.GetEvent<DradaLio.Shared.Events.DeviceDisconnected>().Subscribe(OnDeviceDisconnected, ThreadOption.UIThread, true);
             _eventAggregator.GetEvent<DradaLio.Shared.Events.DeviceCapturing>().Subscribe(OnDeviceCapture, ThreadOption.UIThread, true);
 
-            DradaLio.Shared.Services.USBTMCSensorManager _USBTMCSensorManager = containerProvider.Resolve<DradaLio.Shared.Services.USBTMCSensorManager>();
-            _USBTMCSensorManager.StartUp();
-            DradaLio.Shared.Services.NetworkSensorManager _NetworkSensorManager = containerProvider.Resolve<DradaLio.Shared.Services.NetworkSensorManager>();
-            _NetworkSensorManager.StartUp();
+            containerProvider.Resolve<DradaLio.Shared.Services.USBTMCSensorManager>().StartUp();
+            containerProvider.Resolve<DradaLio.Shared.Services.NetworkSensorManager>().StartUp();
 
             // Published only after both sensor managers have started, so listeners see a running
             // discovery.
