@@ -891,21 +891,21 @@ namespace DradaLio.Shared.Devices
             var config = pconfig; // Sensor Configuration, compare to current config to determine what should be setup to write
 
 
-            List<ConfigSCPIError> return1 = new List<ConfigSCPIError>();
+            List<ConfigSCPIError> configErrors = new List<ConfigSCPIError>();
             ConfigSCPIError e;
 
             if (config.AverageParams.Enabled != lastConfig.AverageParams.Enabled)
             {
                 _scpiTransport.Write($"CALCULATE:AVERAGE:STAT {(config.AverageParams.Enabled ? 1 : 0)}\n");
                 e = checkForErrors(_scpiTransport, "Average Enabled");
-                if (e.error != transportErrors.e_trErrSucess) return1.Add(e);
+                if (e.error != transportErrors.e_trErrSucess) configErrors.Add(e);
             }
 
             if (config.AverageParams.Count != lastConfig.AverageParams.Count)
             {
                 _scpiTransport.Write($"CALCULATE:AVERAGE:COUNT {config.AverageParams.Count}\n");
                 e = checkForErrors(_scpiTransport, "Average Count");
-                if (e.error != transportErrors.e_trErrSucess) return1.Add(e);
+                if (e.error != transportErrors.e_trErrSucess) configErrors.Add(e);
             }
 
 
@@ -915,7 +915,7 @@ namespace DradaLio.Shared.Devices
             {
                 _scpiTransport.Write($"SENSE:FREQUENCY:AUTO {(config.FrequencyParams.FrequencyAuto ? 1 : 0)}\n");
                 e = checkForErrors(_scpiTransport, "Auto Frequency Enabled");
-                if (e.error != transportErrors.e_trErrSucess) return1.Add(e);
+                if (e.error != transportErrors.e_trErrSucess) configErrors.Add(e);
             }
 
 
@@ -925,7 +925,7 @@ namespace DradaLio.Shared.Devices
             {
                 _scpiTransport.Write(FormattableString.Invariant($"SENSE:FREQUENCY {config.FrequencyParams.Frequency}\n"));
                 e = checkForErrors(_scpiTransport, "Frequency");
-                if (e.error != transportErrors.e_trErrSucess) return1.Add(e);
+                if (e.error != transportErrors.e_trErrSucess) configErrors.Add(e);
             }
 
 
@@ -933,7 +933,7 @@ namespace DradaLio.Shared.Devices
             {
                 _scpiTransport.Write($"SENSE:REFLECTED:ENABLE {((config.ReflPowerParams.Enabled) ? 1 : 0)}\n");
                 e = checkForErrors(_scpiTransport, "Relfected Power Enabled");
-                if (e.error != transportErrors.e_trErrSucess) return1.Add(e);
+                if (e.error != transportErrors.e_trErrSucess) configErrors.Add(e);
             }
 
 
@@ -941,7 +941,7 @@ namespace DradaLio.Shared.Devices
             {
                 _scpiTransport.Write($"SENSE:PERIOD:AUTO {((config.PeriodParams.PeriodAuto) ? 1 : 0)}\n");
                 e = checkForErrors(_scpiTransport, "Auto Period Enabled");
-                if (e.error != transportErrors.e_trErrSucess) return1.Add(e);
+                if (e.error != transportErrors.e_trErrSucess) configErrors.Add(e);
             }
 
             // As with frequency, the period is only written in manual mode, and it is converted
@@ -950,14 +950,14 @@ namespace DradaLio.Shared.Devices
             {
                 _scpiTransport.Write(FormattableString.Invariant($"SENSE:PERIOD {ConvertParmsToSec(config.PeriodParams.Period)}\n"));
                 e = checkForErrors(_scpiTransport, "Period");
-                if (e.error != transportErrors.e_trErrSucess) return1.Add(e);
+                if (e.error != transportErrors.e_trErrSucess) configErrors.Add(e);
             }
 
             if (config.TriggerParams.Source != lastConfig.TriggerParams.Source)
             {
                 _scpiTransport.Write($"TRIGger:SOURce {((config.TriggerParams.Source == TriggerSources.INT) ? "INT" : "EXT")}\n");
                 e = checkForErrors(_scpiTransport, "Trigger Source");
-                if (e.error != transportErrors.e_trErrSucess) return1.Add(e);
+                if (e.error != transportErrors.e_trErrSucess) configErrors.Add(e);
             }
 
 
@@ -965,14 +965,14 @@ namespace DradaLio.Shared.Devices
             {
                 _scpiTransport.Write($"TRIGger:SLOPe {((config.TriggerParams.Slope == TriggerSlopes.POS) ? "POS" : "NEG")}\n");
                 e = checkForErrors(_scpiTransport, "Trigger Slope");
-                if (e.error != transportErrors.e_trErrSucess) return1.Add(e);
+                if (e.error != transportErrors.e_trErrSucess) configErrors.Add(e);
             }
 
             if (IsFloatEqual(config.TriggerParams.Level, lastConfig.TriggerParams.Level) == false)
             {
                 _scpiTransport.Write(FormattableString.Invariant($"TRIGger:LEVel {config.TriggerParams.Level}\n"));
                 e = checkForErrors(_scpiTransport, "Trigger Level");
-                if (e.error != transportErrors.e_trErrSucess) return1.Add(e);
+                if (e.error != transportErrors.e_trErrSucess) configErrors.Add(e);
             }
 
 
@@ -980,7 +980,7 @@ namespace DradaLio.Shared.Devices
             {
                 _scpiTransport.Write($"TRIGger:LEVel:AUTO {((config.TriggerParams.LevelAuto) ? 1 : 0)}\n");
                 e = checkForErrors(_scpiTransport, "Auto Trigger Level Enabled");
-                if (e.error != transportErrors.e_trErrSucess) return1.Add(e);
+                if (e.error != transportErrors.e_trErrSucess) configErrors.Add(e);
             }
 
 
@@ -988,14 +988,14 @@ namespace DradaLio.Shared.Devices
             {
                 _scpiTransport.Write(FormattableString.Invariant($"TRIGger:DELay {ConvertParmsToSec(config.TriggerParams.Delay)}\n"));
                 e = checkForErrors(_scpiTransport, "Trigger Delay");
-                if (e.error != transportErrors.e_trErrSucess) return1.Add(e);
+                if (e.error != transportErrors.e_trErrSucess) configErrors.Add(e);
             }
 
             if (IsFloatEqual(config.PulseGateParams.BeginLevelLow, lastConfig.PulseGateParams.BeginLevelLow) == false)
             {
                 _scpiTransport.Write(FormattableString.Invariant($"CALCULATE:GATE:BEGIN:LEVEL:LOW {config.PulseGateParams.BeginLevelLow}\n"));
                 e = checkForErrors(_scpiTransport, "Pulse Gate Begin Level Low");
-                if (e.error != transportErrors.e_trErrSucess) return1.Add(e);
+                if (e.error != transportErrors.e_trErrSucess) configErrors.Add(e);
             }
 
 
@@ -1003,7 +1003,7 @@ namespace DradaLio.Shared.Devices
             {
                 _scpiTransport.Write(FormattableString.Invariant($"CALCULATE:GATE:BEGIN:LEVEL:HIGH {config.PulseGateParams.BeginLevelHigh}\n"));
                 e = checkForErrors(_scpiTransport, "Pulse Gate Begin Level High");
-                if (e.error != transportErrors.e_trErrSucess) return1.Add(e);
+                if (e.error != transportErrors.e_trErrSucess) configErrors.Add(e);
             }
 
 
@@ -1011,7 +1011,7 @@ namespace DradaLio.Shared.Devices
             {
                 _scpiTransport.Write(FormattableString.Invariant($"CALCULATE:GATE:BEGIN:DELAY {ConvertParmsToSec(config.PulseGateParams.BeginDelay)}\n"));
                 e = checkForErrors(_scpiTransport, "Pulse Gate Begin Delay");
-                if (e.error != transportErrors.e_trErrSucess) return1.Add(e);
+                if (e.error != transportErrors.e_trErrSucess) configErrors.Add(e);
             }
 
 
@@ -1019,7 +1019,7 @@ namespace DradaLio.Shared.Devices
             {
                 _scpiTransport.Write(FormattableString.Invariant($"CALCULATE:GATE:END:LEVEL:LOW {config.PulseGateParams.EndLevelLow}\n"));
                 e = checkForErrors(_scpiTransport, "Pulse Gate End Level Low");
-                if (e.error != transportErrors.e_trErrSucess) return1.Add(e);
+                if (e.error != transportErrors.e_trErrSucess) configErrors.Add(e);
             }
 
 
@@ -1027,7 +1027,7 @@ namespace DradaLio.Shared.Devices
             {
                 _scpiTransport.Write(FormattableString.Invariant($"CALCULATE:GATE:END:LEVEL:HIGH {config.PulseGateParams.EndLevelHigh}\n"));
                 e = checkForErrors(_scpiTransport, "Pulse Gate End Level High");
-                if (e.error != transportErrors.e_trErrSucess) return1.Add(e);
+                if (e.error != transportErrors.e_trErrSucess) configErrors.Add(e);
             }
 
 
@@ -1035,7 +1035,7 @@ namespace DradaLio.Shared.Devices
             {
                 _scpiTransport.Write(FormattableString.Invariant($"CALCULATE:GATE:END:DELAY {ConvertParmsToSec(config.PulseGateParams.EndDelay)}\n"));
                 e = checkForErrors(_scpiTransport, "Pulse Gate End Delay");
-                if (e.error != transportErrors.e_trErrSucess) return1.Add(e);
+                if (e.error != transportErrors.e_trErrSucess) configErrors.Add(e);
             }
 
             // For each gate, the enable is written first, and the begin and end delays are only
@@ -1049,7 +1049,7 @@ namespace DradaLio.Shared.Devices
                 {
                     _scpiTransport.Write($"CALCULATE:STATE{1}:ENABLE {((gateInfoCfg.Enabled == true) ? "1" : "0")}\n");
                     e = checkForErrors(_scpiTransport, "Triggered Gate 1 Enabled");
-                    if (e.error != transportErrors.e_trErrSucess) return1.Add(e);
+                    if (e.error != transportErrors.e_trErrSucess) configErrors.Add(e);
                 }
 
                 if (gateInfoCfg.Enabled == true)
@@ -1058,14 +1058,14 @@ namespace DradaLio.Shared.Devices
                     {
                         _scpiTransport.Write(FormattableString.Invariant($"CALCULATE:STATE{1}:BEGIN:DELAY {ConvertParmsToSec(gateInfoCfg.Begin)}\n"));
                         e = checkForErrors(_scpiTransport, "Triggered Gate 1 Begin Delay");
-                        if (e.error != transportErrors.e_trErrSucess) return1.Add(e);
+                        if (e.error != transportErrors.e_trErrSucess) configErrors.Add(e);
                     }
 
                     if (IsFloatEqual(config.TriggeredGateParams.trgGate1.End, lastConfig.TriggeredGateParams.trgGate1.End) == false)
                     {
                         _scpiTransport.Write(FormattableString.Invariant($"CALCULATE:STATE{1}:END:DELAY {ConvertParmsToSec(gateInfoCfg.End)}\n"));
                         e = checkForErrors(_scpiTransport, "Triggered Gate 1 End Delay");
-                        if (e.error != transportErrors.e_trErrSucess) return1.Add(e);
+                        if (e.error != transportErrors.e_trErrSucess) configErrors.Add(e);
                     }
                 }
 
@@ -1075,7 +1075,7 @@ namespace DradaLio.Shared.Devices
                 {
                     _scpiTransport.Write($"CALCULATE:STATE{2}:ENABLE {((gateInfoCfg.Enabled == true) ? "1" : "0")}\n");
                     e = checkForErrors(_scpiTransport, "Triggered Gate 2 Enabled");
-                    if (e.error != transportErrors.e_trErrSucess) return1.Add(e);
+                    if (e.error != transportErrors.e_trErrSucess) configErrors.Add(e);
                 }
 
                 if (gateInfoCfg.Enabled == true)
@@ -1084,14 +1084,14 @@ namespace DradaLio.Shared.Devices
                     {
                         _scpiTransport.Write(FormattableString.Invariant($"CALCULATE:STATE{2}:BEGIN:DELAY {ConvertParmsToSec(gateInfoCfg.Begin)}\n"));
                         e = checkForErrors(_scpiTransport, "Triggered Gate 2 Begin Delay");
-                        if (e.error != transportErrors.e_trErrSucess) return1.Add(e);
+                        if (e.error != transportErrors.e_trErrSucess) configErrors.Add(e);
                     }
 
                     if (IsFloatEqual(config.TriggeredGateParams.trgGate2.End, lastConfig.TriggeredGateParams.trgGate2.End) == false)
                     {
                         _scpiTransport.Write(FormattableString.Invariant($"CALCULATE:STATE{2}:END:DELAY {ConvertParmsToSec(gateInfoCfg.End)}\n"));
                         e = checkForErrors(_scpiTransport, "Triggered Gate 2 End Delay");
-                        if (e.error != transportErrors.e_trErrSucess) return1.Add(e);
+                        if (e.error != transportErrors.e_trErrSucess) configErrors.Add(e);
                     }
                 }
 
@@ -1101,7 +1101,7 @@ namespace DradaLio.Shared.Devices
                 {
                     _scpiTransport.Write($"CALCULATE:STATE{3}:ENABLE {((gateInfoCfg.Enabled == true) ? "1" : "0")}\n");
                     e = checkForErrors(_scpiTransport, "Triggered Gate 3 Enabled");
-                    if (e.error != transportErrors.e_trErrSucess) return1.Add(e);
+                    if (e.error != transportErrors.e_trErrSucess) configErrors.Add(e);
                 }
 
                 if (gateInfoCfg.Enabled == true)
@@ -1110,14 +1110,14 @@ namespace DradaLio.Shared.Devices
                     {
                         _scpiTransport.Write(FormattableString.Invariant($"CALCULATE:STATE{3}:BEGIN:DELAY {ConvertParmsToSec(gateInfoCfg.Begin)}\n"));
                         e = checkForErrors(_scpiTransport, "Triggered Gate 3 Begin Delay");
-                        if (e.error != transportErrors.e_trErrSucess) return1.Add(e);
+                        if (e.error != transportErrors.e_trErrSucess) configErrors.Add(e);
                     }
 
                     if (IsFloatEqual(config.TriggeredGateParams.trgGate3.End, lastConfig.TriggeredGateParams.trgGate3.End) == false)
                     {
                         _scpiTransport.Write(FormattableString.Invariant($"CALCULATE:STATE{3}:END:DELAY {ConvertParmsToSec(gateInfoCfg.End)}\n"));
                         e = checkForErrors(_scpiTransport, "Triggered Gate 3 End Delay");
-                        if (e.error != transportErrors.e_trErrSucess) return1.Add(e);
+                        if (e.error != transportErrors.e_trErrSucess) configErrors.Add(e);
                     }
                 }
 
@@ -1127,7 +1127,7 @@ namespace DradaLio.Shared.Devices
                 {
                     _scpiTransport.Write($"CALCULATE:STATE{4}:ENABLE {((gateInfoCfg.Enabled == true) ? "1" : "0")}\n");
                     e = checkForErrors(_scpiTransport, "Triggered Gate 4 Enabled");
-                    if (e.error != transportErrors.e_trErrSucess) return1.Add(e);
+                    if (e.error != transportErrors.e_trErrSucess) configErrors.Add(e);
                 }
 
                 if (gateInfoCfg.Enabled == true)
@@ -1136,14 +1136,14 @@ namespace DradaLio.Shared.Devices
                     {
                         _scpiTransport.Write(FormattableString.Invariant($"CALCULATE:STATE{4}:BEGIN:DELAY {ConvertParmsToSec(gateInfoCfg.Begin)}\n"));
                         e = checkForErrors(_scpiTransport, "Triggered Gate 4 Begin Delay");
-                        if (e.error != transportErrors.e_trErrSucess) return1.Add(e);
+                        if (e.error != transportErrors.e_trErrSucess) configErrors.Add(e);
                     }
 
                     if (IsFloatEqual(config.TriggeredGateParams.trgGate4.End, lastConfig.TriggeredGateParams.trgGate4.End) == false)
                     {
                         _scpiTransport.Write(FormattableString.Invariant($"CALCULATE:STATE{4}:END:DELAY {ConvertParmsToSec(gateInfoCfg.End)}\n"));
                         e = checkForErrors(_scpiTransport, "Triggered Gate 4 End Delay");
-                        if (e.error != transportErrors.e_trErrSucess) return1.Add(e);
+                        if (e.error != transportErrors.e_trErrSucess) configErrors.Add(e);
                     }
                 }
             }
@@ -1153,7 +1153,7 @@ namespace DradaLio.Shared.Devices
             {
                 _scpiTransport.Write(FormattableString.Invariant($"SENSE:SWEep:DELay {ConvertParmsToSec(config.WaveformParams.SweepDelay)}\n"));
                 e = checkForErrors(_scpiTransport, "Sweep Delay");
-                if (e.error != transportErrors.e_trErrSucess) return1.Add(e);
+                if (e.error != transportErrors.e_trErrSucess) configErrors.Add(e);
 
             }
 
@@ -1163,7 +1163,7 @@ namespace DradaLio.Shared.Devices
             {
                 _scpiTransport.Write(FormattableString.Invariant($"SENSE:SWEep:TIME {ConvertParmsToSec(config.WaveformParams.SweepTime)}\n"));
                 e = checkForErrors(_scpiTransport, "Sweep Time");
-                if (e.error != transportErrors.e_trErrSucess) return1.Add(e);
+                if (e.error != transportErrors.e_trErrSucess) configErrors.Add(e);
 
             }
 
@@ -1171,26 +1171,26 @@ namespace DradaLio.Shared.Devices
             {
                 _scpiTransport.Write($"SENSE:SWEEP:TIME:AUTO {((config.WaveformParams.SweepTimeAuto) ? 1 : 0)}\n");
                 e = checkForErrors(_scpiTransport, "Auto Sweep Time Enabled");
-                if (e.error != transportErrors.e_trErrSucess) return1.Add(e);
+                if (e.error != transportErrors.e_trErrSucess) configErrors.Add(e);
             }
 
             if (config.WaveformParams.SweepTimeAutoPeriod != lastConfig.WaveformParams.SweepTimeAutoPeriod)
             {
                 _scpiTransport.Write($"SENSE:SWEep:TIME:AUTO:PERIods {config.WaveformParams.SweepTimeAutoPeriod}\n");
                 e = checkForErrors(_scpiTransport, "Sweep Auto Periods");
-                if (e.error != transportErrors.e_trErrSucess) return1.Add(e);
+                if (e.error != transportErrors.e_trErrSucess) configErrors.Add(e);
             }
 
             if (config.WaveformParams.MaxSamples != lastConfig.WaveformParams.MaxSamples)
             {
                 _scpiTransport.Write($"TRAC:TIME:POIN:MAX {config.WaveformParams.MaxSamples}\n");
                 e = checkForErrors(_scpiTransport, "Sweep Points Max");
-                if (e.error != transportErrors.e_trErrSucess) return1.Add(e);
+                if (e.error != transportErrors.e_trErrSucess) configErrors.Add(e);
             }
 
 
             // The list holds only failed writes, in the order the settings were written.
-            return return1;
+            return configErrors;
         }
     }
 }
