@@ -216,7 +216,7 @@ namespace DradaLio.Shared.Measurement
         /// the file as saved. A failure shows a message and is logged, and the saved state is left
         /// unchanged.
         /// </summary>
-        public void SaveCfgFromFile()
+        public void SaveCfgToFile()
         {
             cfgActionType = FileDialogs.measCfgActions.idle;
             try
@@ -321,7 +321,7 @@ namespace DradaLio.Shared.Measurement
                     LoadCfgFromFile();
                     break;
                 case FileDialogs.measCfgActions.SaveMeasCfg:
-                    SaveCfgFromFile();
+                    SaveCfgToFile();
                     break;
                 case FileDialogs.measCfgActions.idle:
                 default:
