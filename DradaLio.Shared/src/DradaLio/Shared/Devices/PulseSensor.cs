@@ -432,8 +432,7 @@ namespace DradaLio.Shared.Devices
             get
             {
                 // Get the count of errors waiting in the device
-                string errorCount = Transport.Query<string>("SYST:ERR:COUN?\n",2);
-                return int.Parse(errorCount);
+                return int.Parse(Transport.Query<string>("SYST:ERR:COUN?\n",2));
             }
         }
 
@@ -684,7 +683,7 @@ namespace DradaLio.Shared.Devices
         /// </summary>
         public static PulseSensorInformation ReadDeviceInfoFromSensor()
         {
-            PulseSensorInformation modelInfo = new PulseSensorInformation
+            return new PulseSensorInformation
             {
                 InstrumentManufacturer = Services.SensorManager.CalriraName,
                 InstrumentModel = GetSensorInfo(_scpiTransport, "SYST:IDEN:MOD?\n"),
@@ -696,8 +695,6 @@ namespace DradaLio.Shared.Devices
                 MinFrequency = float.Parse(_scpiTransport.Query<string>("SENS:FREQ:RANG:LOW?\n",2), CultureInfo.InvariantCulture),
                 MaxFrequency = float.Parse(_scpiTransport.Query<string>("SENS:FREQ:RANG:UPP?\n",2), CultureInfo.InvariantCulture),
             };
-
-            return modelInfo;
         }
 
         /// <summary>
