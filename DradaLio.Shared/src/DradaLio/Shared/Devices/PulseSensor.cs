@@ -542,13 +542,13 @@ namespace DradaLio.Shared.Devices
 
             _scpiTransport.Write("INIT\n");
             // Wait for the sensor to complete and return to ready for trigger.
-            var operationComplete = int.Parse(_scpiTransport.Query<string>("*STB?\n",20));
+            var statusByte = int.Parse(_scpiTransport.Query<string>("*STB?\n",20));
 
             stopWatch.Stop();
 
             // Bit value 8 of the status byte flags questionable data. The condition register is
             // then kept as a bit mask in questionableReadings.
-            if ((operationComplete & 8) == 8)        // Questionable readings
+            if ((statusByte & 8) == 8)        // Questionable readings
             {
                 questionableReadings = int.Parse(_scpiTransport.Query<string>("STAT:QUES:COND?\n",2));
             }
@@ -831,11 +831,11 @@ namespace DradaLio.Shared.Devices
             List<string> errorMessages = new List<string>();
 
 
-            int operationComplete = int.Parse(transport.Query<string>("*STB?\n",2));
+            int statusByte = int.Parse(transport.Query<string>("*STB?\n",2));
 
             // Bit value 4 of the status byte signals that the error queue holds entries. If the
             // bit is clear, the queue is not read.
-            if ((operationComplete & 4) == 4) // error queue?
+            if ((statusByte & 4) == 4) // error queue?
             {
                 int errorCount = int.Parse(transport.Query<string>("SYST:ERR:COUN?\n",2));
 
