@@ -368,8 +368,8 @@ namespace DradaLio.Shared.Measurement
         {
             // A new logging run starts only once the one before has seen logging turned off and
             // ended, so a quick stop and restart never leaves two runs logging side by side.
-            Task a = logTask = (logTask ?? Task.CompletedTask).ContinueWith(t => LogData(), TaskScheduler.Default);
-            return Task.WhenAll(a);
+            logTask = (logTask ?? Task.CompletedTask).ContinueWith(t => LogData(), TaskScheduler.Default);
+            return Task.WhenAll(logTask);
         }
 
         private void CommunicationMonitor()
