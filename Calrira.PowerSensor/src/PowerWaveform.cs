@@ -65,7 +65,7 @@ namespace Calrira.PowerSensor
             // The header is the first 20 bytes: five 4-byte fields with Pack = 1, so there is no
             // padding.
             PowerWaveformHeaderStruct header = buffer.ByteArrayToStruct<PowerWaveformHeaderStruct>();
-            var sensorEvent = new PowerWaveform()
+            var waveform = new PowerWaveform()
             {
                 Timestamp = header.timestamp.SwapEndian(),
                 FirstSampleTime = header.xMin.SwapEndian(),
@@ -85,9 +85,9 @@ namespace Calrira.PowerSensor
                 Array.Reverse(reverseSample);
                 samples.Add(BitConverter.ToSingle(reverseSample, 0));
             }
-            sensorEvent.Samples = samples.ToArray();
+            waveform.Samples = samples.ToArray();
 
-            return sensorEvent;
+            return waveform;
         }
 
         /// <summary>
