@@ -42,8 +42,8 @@ namespace Calrira.PowerSensor
             if (socket.IOControl(IOControlCode.KeepAliveValues, tcpKeepAlive.ToByteArray(), null) != 0)
             {
                 // A nonzero IOControl result is treated as failure.
-                var socketException = Marshal.GetLastWin32Error();
-                throw new ScpiTransport.DeviceConfigurationException($"Failed configuring KeepAlive on socket. IOControl failed with eror code {socketException}");
+                var errorCode = Marshal.GetLastWin32Error();
+                throw new ScpiTransport.DeviceConfigurationException($"Failed configuring KeepAlive on socket. IOControl failed with eror code {errorCode}");
             }
         }
     }
