@@ -35,8 +35,7 @@ namespace Calrira.PowerSensor
                 // Any failure, including a missing VISA installation, is logged and reported as an
                 // empty list, so callers see "no devices" rather than an exception.
                 DiagnosticsLog.Instance.LogException(e);
-                var found = new List<string>();
-                return found;
+                return new List<string>();
             }
         }
 
