@@ -164,7 +164,7 @@ namespace Calrira.PowerSensor
                     // 0x10 is the IEEE 488.2 message-available bit. With it clear, the first
                     // timeout (count 0) and the second (count 1) retry and the third rethrows, so
                     // at the default 2 s this is about 6 s.
-                    if ((ReadStatusByte() & 0x10) == 0 && count > 1)
+                    if ((ReadStatusByte() & (short)StatusByteFlags.MessageAvailable) == 0 && count > 1)
                         throw;
                 }
                 catch (NativeVisaException e) when (e.ErrorCode == (int)VisaStatusCode.ErrorSystemError)
@@ -321,7 +321,7 @@ namespace Calrira.PowerSensor
             {
                 try
                 {
-                    if ((ReadStatusByte() & 0x10) == 0)
+                    if ((ReadStatusByte() & (short)StatusByteFlags.MessageAvailable) == 0)
                         break;
 
                     var buffer = Read<byte[]>();
